@@ -1,0 +1,104 @@
+using System;
+using System.Net;
+using System.IO;
+using System.Xml;
+using System.Collections.Generic;
+using System.Text;
+
+namespace EasyEmailForMandrill
+{
+    /// <summary>
+    /// Posts a request body and parses the reply as XML; a reply that is not well-formed XML makes
+    /// LoadXml throw.
+    /// </summary>
+    internal class HTTPPostHelper
+    {
+
+        /// <summary>
+        /// Posts the xml to Mandrill via a HttpWebRequest object
+        /// </summary>
+        /// <param name="xml">Xml containing the information for Mandrill to deal with</param>
+        /// <returns>A response from Mandrill</returns>
+        public XmlDocument HTTPPost(string destination, string xml)
+        {
+            //Tidy up the JSON without affecting the field contents itself
+            List<string> whiteSpace = new List<string>()
+            {
+                "\r\n", "\t", "\r", "\n"
+            };
+
+            string destinationURL = destination;
+
+            //Clean the JSON, mainly for debug output, but better practice.
+            string jsonContent = xml;
+            // Every CR, LF and tab is removed, including those inside field values, so multi-line
+            // text in the body is joined onto one line.
+            foreach (string white in whiteSpace)
+            {
+                jsonContent = jsonContent.Replace(white, "").Trim();
+            }
+
+            //Create a request object to the destination
+            HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(destinationURL); //use the destinationURL passed in
+            // No ContentType is set, so the service receives the body without a declared media
+            // type.
+            myRequest.UserAgent = "Easy Email For Mandrill";
+
+            //Set the method
+            myRequest.Method = "POST";
+
+            //Convert the submission to a byte array
+            byte[] byteForm = Encoding.UTF8.GetBytes(jsonContent);
+
+            //Set the length of the byte array.
+            myRequest.ContentLength = byteForm.Length;
+
+            //Declare a stream
+            Stream stream = null;
+
+            //Set the stream based on the request object (i.e. this is how we are communicating)
+            stream = myRequest.GetRequestStream();
+
+            //Write the JSON to the request stream.
+            stream.Write(byteForm, 0, byteForm.Length);
+
+            //Set up a place to store the result
+            string response = "";
+
+            //Capture any errors that autoRetry cannot (a 400 is a Mandrill validation error).
+            HttpWebResponse myResponse;
+            // A WebException also carries the error response body, so both paths end in the same
+            // parse of the reply text.
+            StreamReader reader;
+            try
+            {
+                //Get the response
+                myResponse = (HttpWebResponse)myRequest.GetResponse();
+
+                //Set up a reader to the stream result
+                reader = new StreamReader(myResponse.GetResponseStream());
+
+                //Set the string ready for being read => XML
+                response = reader.ReadToEnd();
+            }
+            catch (WebException exception)
+            {
+                // Response is null when no reply arrived at all (a timeout or DNS failure), so
+                // this line then throws a NullReferenceException instead of the WebException.
+                reader = new StreamReader(exception.Response.GetResponseStream());
+                response = reader.ReadToEnd();
+            }
+
+            //Load the contents of the response into an xml document
+            XmlDocument responseDocument = new XmlDocument();
+            // An empty response string makes LoadXml throw an XmlException.
+            responseDocument.LoadXml(response);
+
+
+            return responseDocument;
+
+
+
+        }
+    }
+}

@@ -1,0 +1,1046 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Net;
+using System.IO;
+using System.Xml;
+using System.Net.Mime;
+using System.Web;
+using System.Net.Mail;
+using EasyEmailForMandrill.MandrillTemplate;
+using EasyEmailForMandrill.MergeVars;
+using System.Configuration;
+
+namespace EasyEmailForMandrill
+{
+    public class MandrillEmail
+    {
+        #region private members
+
+        private List<Recipient> Recipients { get; set; }
+        private string From { get; set; }
+        private string FromName { get; set; }
+        private string Subject { get; set; }
+        private string HTMLBodyText { get; set; }
+        private string PlainTextBodyText { get; set; }
+        private List<string> GoogleAnalyticsDomains { get; set; }
+        private string GoogleAnalyticsCampaign { get; set; }
+        private List<Attachment> Attachments { get; set; }
+        private Constants.MandrillEmailType MandrillEmailType { get; set; }
+        private List<string> GoodStatuses { get; set; }
+        private Template MandrillTemplate { get; set; }
+        private bool TrackOpens { get; set; }
+        private bool TrackClicks { get; set; }
+        private bool BulkSending { get; set; }
+
+        private List<EmailHeader> Headers { get; set; }
+        private List<GlobalMergeVar> GlobalMergeVars { get; set; }
+        private List<MergeVar> MergeVars { get; set; }
+
+        private AlternateView HTMLBody
+        {
+            get { return AlternateView.CreateAlternateViewFromString(HTMLBodyText, Encoding.ASCII, "text/html"); }
+        }
+
+        private AlternateView PlainTextBody
+        {
+            get { return AlternateView.CreateAlternateViewFromString(PlainTextBodyText, Encoding.ASCII, "text/plain"); }
+        }
+
+        #endregion private members
+
+        #region public constructors
+
+        public MandrillEmail(Recipient recipient,
+                            string from,
+                            string subject,
+                            string body)
+        {
+            // The email type is set before SetDefaultValues. Only the Template constructors set
+            // Template, which selects the send-template endpoint and blocks AddContent(List).
+            MandrillEmailType = Constants.MandrillEmailType.Normal;
+            SetDefaultValues();
+            // A recipient that fails validation is silently left out rather than rejected, so Send
+            // can run with no recipients.
+            if (Utilities.ValidateEmailAddress_Internal(recipient))
+            {
+                Recipients.Add(recipient);
+            }
+            From = from;
+            // The display name defaults to the from address until SetFromName is called.
+            FromName = from;
+            Subject = subject;
+            HTMLBodyText = body;
+            PlainTextBodyText = body;
+
+        }
+
+        public MandrillEmail(Recipient recipient,
+                            string from,
+                            string subject,
+                            string HTMLBody,
+                            string plainTextBody)
+        {
+            MandrillEmailType = Constants.MandrillEmailType.Normal;
+            SetDefaultValues();
+            if (Utilities.ValidateEmailAddress_Internal(recipient))
+            {
+                Recipients.Add(recipient);
+            }
+            From = from;
+            FromName = from;
+            Subject = subject;
+            HTMLBodyText = HTMLBody;
+            PlainTextBodyText = plainTextBody;
+        }
+
+        public MandrillEmail(Recipient recipient,
+                            string from,
+                            string subject,
+                            Template mandrillTemplate)
+        {
+            MandrillEmailType = Constants.MandrillEmailType.Template;
+            SetDefaultValues();
+            if (Utilities.ValidateEmailAddress_Internal(recipient))
+            {
+                Recipients.Add(recipient);
+            }
+            MandrillTemplate = mandrillTemplate;
+            From = from;
+            FromName = from;
+            Subject = subject;
+        }
+
+        public MandrillEmail(Recipient recipient, string from, DatabaseTemplateRequest databaseTemplateRequest)
+        {
+            MandrillEmailType = Constants.MandrillEmailType.Normal;
+            SetDefaultValues();
+            // The template is fetched before the recipient is validated, so a lookup failure
+            // throws even for an invalid recipient.
+            DatabaseTemplate template = databaseTemplateRequest.GetTemplate();
+            if (Utilities.ValidateEmailAddress_Internal(recipient))
+            {
+                Recipients.Add(recipient);
+            }
+            From = from;
+            FromName = from;
+            Subject = template.Subject;
+            HTMLBodyText = template.HTMLMessage;
+            PlainTextBodyText = template.PlainTextMessage;
+        }
+
+        public MandrillEmail(Recipient recipient,
+                            string from,
+                            string subject,
+                            string templatePath_PlainText,
+                            string templatePath_HTML,
+                            Constants.TemplatePathType templatePathType)
+        {
+            MandrillEmailType = Constants.MandrillEmailType.Normal;
+            SetDefaultValues();
+            string plainText = "";
+            string HTMLBody = "";
+
+            // Only FilePath and URI are handled. Any other path type leaves both bodies empty.
+            try
+            {
+                if (templatePathType == Constants.TemplatePathType.FilePath)
+                {
+                    // Plain text is read before HTML here, but the URI branch downloads HTML
+                    // first. Either way, both sources must succeed or the constructor throws.
+                    StreamReader reader = new StreamReader(templatePath_PlainText);
+                    plainText = reader.ReadToEnd();
+                    reader.Close();
+                    reader = new StreamReader(templatePath_HTML);
+                    HTMLBody = reader.ReadToEnd();
+                    reader.Close();
+                }
+
+                if (templatePathType == Constants.TemplatePathType.URI)
+                {
+                    WebClient client = new WebClient();
+
+                    var data = client.DownloadData(templatePath_HTML);
+                    HTMLBody = Encoding.UTF8.GetString(data);
+
+                    data = client.DownloadData(templatePath_PlainText);
+                    plainText = Encoding.UTF8.GetString(data);
+                }
+            }
+            catch (Exception ex)
+            {
+                // The original exception is replaced by a message-only exception, so its type and
+                // stack trace are not kept.
+                throw new Exception(string.Format("There was a problem whilst {0}. Message: {1}", "reading the template", ex.Message));
+            }
+
+            if (Utilities.ValidateEmailAddress_Internal(recipient))
+            {
+                Recipients.Add(recipient);
+            }
+            From = from;
+            FromName = from;
+            Subject = subject;
+            HTMLBodyText = HTMLBody;
+            PlainTextBodyText = plainText;
+
+        }
+
+        public MandrillEmail(List<Recipient> recipients,
+                            string from,
+                            string subject,
+                            string body)
+        {
+            MandrillEmailType = Constants.MandrillEmailType.Normal;
+            SetDefaultValues();
+            // The whole list is added only if the validation passes for the list; otherwise no
+            // recipient is added.
+            if (Utilities.ValidateEmailAddresses_Internal(recipients))
+            {
+                Recipients.AddRange(recipients);
+            }
+            From = from;
+            FromName = from;
+            Subject = subject;
+            HTMLBodyText = body;
+            PlainTextBodyText = body;
+
+        }
+
+        public MandrillEmail(List<Recipient> recipients,
+                           string from,
+                           string subject,
+                           string HTMLBody,
+                           string plainTextBody)
+        {
+            MandrillEmailType = Constants.MandrillEmailType.Normal;
+            SetDefaultValues();
+            if (Utilities.ValidateEmailAddresses_Internal(recipients))
+            {
+                Recipients.AddRange(recipients);
+            }
+            From = from;
+            FromName = from;
+            Subject = subject;
+            HTMLBodyText = HTMLBody;
+            PlainTextBodyText = plainTextBody;
+        }
+
+        public MandrillEmail(List<Recipient> recipients,
+                            string from,
+                            string subject,
+                            Template mandrillTemplate)
+        {
+            MandrillEmailType = Constants.MandrillEmailType.Template;
+            SetDefaultValues();
+            if (Utilities.ValidateEmailAddresses_Internal(recipients))
+            {
+                Recipients.AddRange(recipients);
+            }
+            MandrillTemplate = mandrillTemplate;
+            From = from;
+            FromName = from;
+            Subject = subject;
+
+
+        }
+
+        public MandrillEmail(List<Recipient> recipients, string from, DatabaseTemplateRequest databaseTemplateRequest)
+        {
+            MandrillEmailType = Constants.MandrillEmailType.Normal;
+            SetDefaultValues();
+            DatabaseTemplate template = databaseTemplateRequest.GetTemplate();
+            if (Utilities.ValidateEmailAddresses_Internal(recipients))
+            {
+                Recipients.AddRange(recipients);
+            }
+            From = from;
+            FromName = from;
+            Subject = template.Subject;
+            HTMLBodyText = template.HTMLMessage;
+            PlainTextBodyText = template.PlainTextMessage;
+        }
+
+        public MandrillEmail(List<Recipient> recipients,
+                            string from,
+                            string subject,
+                            string templatePath_PlainText,
+                            string templatePath_HTML,
+                            Constants.TemplatePathType templatePathType)
+        {
+            MandrillEmailType = Constants.MandrillEmailType.Normal;
+            SetDefaultValues();
+            string plainText = "";
+            string HTMLBody = "";
+
+            // Only FilePath and URI are handled. Any other path type leaves both bodies empty.
+            try
+            {
+                if (templatePathType == Constants.TemplatePathType.FilePath)
+                {
+                    StreamReader reader = new StreamReader(templatePath_PlainText);
+                    plainText = reader.ReadToEnd();
+                    reader.Close();
+                    reader = new StreamReader(templatePath_HTML);
+                    HTMLBody = reader.ReadToEnd();
+                    reader.Close();
+                }
+
+                if (templatePathType == Constants.TemplatePathType.URI)
+                {
+                    WebClient client = new WebClient();
+
+                    var data = client.DownloadData(templatePath_HTML);
+                    HTMLBody = Encoding.UTF8.GetString(data);
+
+                    data = client.DownloadData(templatePath_PlainText);
+                    plainText = Encoding.UTF8.GetString(data);
+                }
+            }
+            catch (Exception ex)
+            {
+                // The original exception is replaced by a message-only exception, so its type and
+                // stack trace are not kept.
+                throw new Exception(string.Format("There was a problem whilst {0}. Message: {1}", "reading the template", ex.Message));
+            }
+
+            if (Utilities.ValidateEmailAddresses_Internal(recipients))
+            {
+                Recipients.AddRange(recipients);
+            }
+            From = from;
+            FromName = from;
+            Subject = subject;
+            HTMLBodyText = HTMLBody;
+            PlainTextBodyText = plainText;
+
+        }
+
+        #endregion public constructors
+
+        #region public methods
+
+        public void AddAttachment(Attachment attachment)
+        {
+            Attachments.Add(attachment);
+        }
+
+        public void AddRecipient(Recipient recipient)
+        {
+            if (Utilities.ValidateEmailAddress_Internal(recipient))
+            {
+                Recipients.Add(recipient);
+            }
+        }
+
+        public void SetTrackOpens(bool value)
+        {
+            TrackOpens = value;
+        }
+
+        public void SetTrackClicks(bool value)
+        {
+            TrackClicks = value;
+        }
+
+        /// <summary>
+        /// Add a new content placeholder and its associated content
+        /// </summary>
+        /// <param name="emailContent">Placeholder (eg {{name}}) and the content to replace it with</param>
+        public void AddContent(EmailContent emailContent)
+        {
+            HTMLBodyText = HTMLBodyText.Replace(emailContent.Placeholder, emailContent.Content);
+            PlainTextBodyText = PlainTextBodyText.Replace(emailContent.Placeholder, emailContent.Content);
+        }
+
+        public void AddContent(List<EmailContent> emailContents)
+        {
+            // Template emails take their content from the service-side template, so local
+            // placeholder replacement is refused.
+            if (MandrillEmailType == Constants.MandrillEmailType.Template)
+            {
+                throw new Exception("Cannot add email contents to a Mandrill Template.");
+            }
+
+            foreach (EmailContent emailContent in emailContents)
+            {
+                HTMLBodyText = HTMLBodyText.Replace(emailContent.Placeholder, emailContent.Content);
+                PlainTextBodyText = PlainTextBodyText.Replace(emailContent.Placeholder, emailContent.Content);
+            }
+        }
+
+        public void AddHeader(EmailHeader emailHeader)
+        {
+            // A header is rejected when ValidateNewEmailHeader returns false, which the message
+            // reports as a duplicate name.
+            if (Utilities.ValidateNewEmailHeader(Headers, emailHeader))
+            {
+                Headers.Add(emailHeader);
+            }
+            else
+            {
+                throw new Exception(string.Format("There was a problem whilst {0}. Message: {1}", "adding the EmailHeader", "Header with that name has already been added."));
+            }
+        }
+
+        /// <summary>
+        /// Add a merge variable that will be applied to any recipients that don't have their own message
+        /// </summary>
+        /// <param name="globalMergeVar">Merge variable that will be applied to any recipients that don't have their own message, contained within a GlobalMergeVar object. eg. name=firstname. content="Joe". etc.</param>
+        public void AddGlobalMergeVar(GlobalMergeVar globalMergeVar)
+        {
+            if (Utilities.ValidateNewGlobalMergeVar(GlobalMergeVars, globalMergeVar))
+            {
+                GlobalMergeVars.Add(globalMergeVar);
+            }
+            else
+            {
+                throw new Exception(string.Format("There was a problem whilst {0}. Message: {1}", "adding the GlobalMergeVar", "GlobalMergeVar with that name has already been added."));
+            }
+        }
+
+        /// <summary>
+        /// Add a merge variable that will be applied to any recipients that don't have their own message
+        /// </summary>
+        /// <param name="name">Merge variable that will be applied to any recipients that don't have their own message. eg. firstname</param>
+        /// <param name="content">eg. Joe</param>
+        public void AddGlobalMergeVar(string name, string content)
+        {
+            GlobalMergeVar globalMergeVar = new GlobalMergeVar(name, content);
+            if (Utilities.ValidateNewGlobalMergeVar(GlobalMergeVars, globalMergeVar))
+            {
+                GlobalMergeVars.Add(globalMergeVar);
+            }
+            else
+            {
+                throw new Exception(string.Format("There was a problem whilst {0}. Message: {1}", "adding the GlobalMergeVar", "GlobalMergeVar with that name has already been added."));
+            }
+        }
+
+        /// <summary>
+        /// Remove a global merge variable, using its name (not the content, like the others)
+        /// </summary>
+        /// <param name="name"></param>
+        public void RemoveGlobalMergeVar(string name)
+        {
+            // Names are matched ignoring case, so every global merge var whose name differs only
+            // in case is removed.
+            GlobalMergeVars.RemoveAll(d => d.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
+        }
+
+        /// <summary>
+        /// Add a recipient-specific merge variable
+        /// </summary>
+        /// <param name="mergeVar">The recipient and the merge variables that will be applied to them. eg. name=firstname. content="Joe".</param>
+        public void AddMergeVar(MergeVar mergeVar)
+        {
+            if (Utilities.ValidateNewMergeVar(MergeVars, mergeVar))
+            {
+                MergeVars.Add(mergeVar);
+            }
+            else
+            {
+                throw new Exception(string.Format("There was a problem whilst {0}. Message: {1}", "adding the MergeVar", "MergeVar for that recipient has already been added."));
+            }
+        }
+
+        /// <summary>
+        /// Add a recipent-specific merge variable
+        /// </summary>
+        /// <param name="recipient">Email address of the recipient the merge variable will apply to</param>
+        /// <param name="name">The merge variable name</param>
+        /// <param name="content">The content that will replace the merge variable name (wherever they might appear in the email (subject, header, footer...wherever)</param>
+        public void AddMergeVar(string recipient, string name, string content)
+        {
+
+            // Recipients are matched ignoring case. A new var is appended to that recipient's
+            // existing entry, and a name already present for that recipient throws.
+            if (MergeVars.Exists(d => d.Recipient.Equals(recipient, StringComparison.InvariantCultureIgnoreCase)))
+            {
+                MergeVar mergeVar = MergeVars.Find(d => d.Recipient.Equals(recipient, StringComparison.InvariantCultureIgnoreCase));
+
+                if (mergeVar.Vars.Exists(d => d.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase)))
+                {
+                    throw new Exception(string.Format("There was a problem whilst {0}. Message: {1}", "adding the MergeVar", "MergeVar for that recipient has already been added, please remove it before adding it again."));
+                }
+                mergeVar.Vars.Add(new Var(name, content));
+            }
+            else
+            {
+                List<Var> vars = new List<Var> { new Var(name, content) };
+                MergeVar mergeVar = new MergeVar(recipient, vars);
+                MergeVars.Add(mergeVar);
+            }
+        }
+
+        /// <summary>
+        /// Deletes all of the recipent-specific merge variables for this recipient (they'll be replaced with Global Merge Variables). You can use mulitiple RemoveMergeVar methods to just delete one of the name-contents pairs (see next method)
+        /// </summary>
+        /// <param name="recipient">Email address of the recipient the merge variables off</param>
+        public void RemoveMergeVar(string recipient)
+        {
+            MergeVars.RemoveAll(d => d.Recipient.Equals(recipient, StringComparison.InvariantCultureIgnoreCase));
+        }
+
+        /// <summary>
+        /// Deletes a specific recipent-specific merge variables (name-content pair) for this recipient (it'll be replaced with a Global Merge Variables). You can use multiple RemoveMergeVar methods if there are multiple name-content pairs for this recipient
+        /// </summary>
+        /// <param name="recipient">Email address of the recipient the merge variables off</param>
+        /// <param name="name">Name of the merge variable name (eg. If you have used *|name|* in your email content, then the name would be "name" and the content "Joe"</param>
+        public void RemoveMergeVar(string recipient, string name)
+        {
+            if (MergeVars.Exists(d => d.Recipient.Equals(recipient, StringComparison.InvariantCultureIgnoreCase)))
+            {
+                MergeVar mergeVar = MergeVars.Find(d => d.Recipient.Equals(recipient, StringComparison.InvariantCultureIgnoreCase));
+                mergeVar.Vars.RemoveAll(d => d.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
+                // A recipient entry left with no vars is dropped, so an empty vars array is never
+                // sent for it.
+                if (mergeVar.Vars.Count == 0)
+                    RemoveMergeVar(recipient);
+            }
+        }
+
+        /// <summary>
+        /// Add a Google Analytics Domain to track
+        /// </summary>
+        /// <param name="googleAnalyticsDomain">Google analytics domain</param>
+        public void AddGoogleAnalyticsDomain(string googleAnalyticsDomain)
+        {
+            GoogleAnalyticsDomains.Add(googleAnalyticsDomain);
+        }
+
+        /// <summary>
+        /// Remove a Google Analytics Domain from the 'to be tracked' list 
+        /// </summary>
+        /// <param name="googleAnalyticsDomain">Google analytics domain</param>
+        public void RemoveGoogleAnalyticsDomain(string googleAnalyticsDomain)
+        {
+            // List.Remove is case-sensitive and removes only the first matching domain.
+            GoogleAnalyticsDomains.Remove(googleAnalyticsDomain);
+        }
+
+        /// <summary>
+        /// Set the Google Analytics Campaign to use
+        /// </summary>
+        /// <param name="googleAnalyticsCampaign">Google Analytics Campaign to use</param>
+        public void SetGoogleAnalyticsCampaign(string googleAnalyticsCampaign)
+        {
+            GoogleAnalyticsCampaign = googleAnalyticsCampaign;
+        }
+
+        /// <summary>
+        /// Set the name for emails from (not just the email, but the name, too). 
+        /// </summary>
+        /// <param name="fromName">FromName</param>
+        public void SetFromName(string fromName)
+        {
+            FromName = fromName;
+        }
+
+        /// <summary>
+        /// Send the MandrillEmail using the API
+        /// </summary>
+        /// <returns>EasyEmailResponse</returns>
+        public EasyEmailResponse Send()
+        {
+            int attemptedRecipientCount = Recipients.Count;
+            int successfulRecipientCount = 0;
+            int failedRecipientCount = 0;
+            string rawResponse = "No raw response";
+            List<EmailFailure> failures = new List<EmailFailure>();
+            List<EmailSuccess> successes = new List<EmailSuccess>();
+
+            string key;
+
+            try
+            {
+                // A missing setting makes the indexer return null, so ToString throws. That is
+                // caught the same way as an empty value.
+                key = ConfigurationManager.AppSettings["EE.MandrillKey"].ToString();
+                if (string.IsNullOrEmpty(key))
+                {
+                    throw new Exception();
+                }
+            }
+            catch
+            {
+                // Without a key nothing is sent: every recipient is reported as failed and the
+                // outcome is flagged as a failed request.
+                foreach (Recipient recipient in Recipients)
+                {
+                    failures.Add(new EmailFailure(recipient, string.Format("There was a problem whilst {0}. Message: {1}", "sending the email", "No Mandrill Key was found.")));
+                }
+                return Utilities.ReturnOutcome(Recipients.Count, 0, Recipients.Count, failures, true, "No Mandrill Key was found.", successes);
+            }
+
+            bool originalRequestFailed = false;
+
+            // Each attachment file is read and Base64-encoded at send time and written back onto
+            // the attachment object. A file that cannot be opened throws out of Send, because this
+            // loop is outside the try block.
+            foreach (Attachment attachment in Attachments)
+            {
+                //Encode the Attachment as Base64
+                using (FileStream fileStream = new FileStream(attachment.FilePath, FileMode.Open, FileAccess.Read))
+                {
+                    Byte[] bytes = new Byte[fileStream.Length];
+                    fileStream.Read(bytes, 0, Convert.ToInt32(fileStream.Length));
+                    attachment.Base64Encoded = Convert.ToBase64String(bytes, Base64FormattingOptions.InsertLineBreaks);
+                }
+
+                //Add other details that will be required by Mandrill
+                attachment.FileName = Path.GetFileName(attachment.FilePath);
+                // An attachment type that matches none of these branches keeps whatever MimeType
+                // it already had.
+                if (attachment.AttachmentType == Constants.AttachmentType.PDF)
+                {
+                    attachment.MimeType = "application/pdf";
+                }
+                else if (attachment.AttachmentType == Constants.AttachmentType.Image)
+                {
+                    attachment.MimeType = "image/*";
+                }
+                else if (attachment.AttachmentType == Constants.AttachmentType.Text)
+                {
+                    attachment.MimeType = "text/*";
+                }
+            }
+
+            try
+            {
+                //Make request to Mandrill
+                String request = ToRequest();
+                
+                string url = "https://mandrillapp.com/api/1.0/messages/send.xml";
+                // Template emails go to the send-template endpoint. ToRequest adds template_name
+                // and template_content only for that type, so the URL and the body must agree.
+                if(MandrillEmailType == Constants.MandrillEmailType.Template)
+                {
+                    url = "https://mandrillapp.com/api/1.0/messages/send-template.xml";
+                }
+                
+                HTTPPostHelper client = new HTTPPostHelper();
+                XmlDocument response = client.HTTPPost(url, request);
+
+                rawResponse = response.InnerXml;
+
+                //Check response and add failures and successes accordingly.
+                foreach (XmlElement element in response["result"].GetElementsByTagName("value"))
+                {
+                    string email = "";
+                    string status = "";
+                    string _id = "";
+                    string reason = "";
+
+                    if (element.HasChildNodes)
+                    {
+                        if (element["email"] != null)
+                        {
+                            email = element["email"].InnerText;
+                        }
+                        if(element["_id"] != null)
+                        {
+                            _id = element["_id"].InnerText;
+                        }
+                        if (element["status"] != null)
+                        {
+                            status = element["status"].InnerText;
+                        }
+                        if (element["reject_reason"] != null)
+                        {
+                            reason = element["reject_reason"].InnerText;
+                        }
+                    }
+                    
+                    try
+                    {
+                        // Statuses are upper-cased before comparison because GoodStatuses holds
+                        // only "QUEUED" and "SENT".
+                        if (GoodStatuses.Contains(status.ToUpperInvariant()))
+                        {
+                            successfulRecipientCount++;
+                            // First() throws when the returned email matches no recipient, even
+                            // ignoring case. The catch below then records a failure against a
+                            // blank Recipient.
+                            Recipient recipient = this.Recipients.Where(d => d.EmailAddress.Equals(email, StringComparison.InvariantCultureIgnoreCase)).First();
+                            EmailSuccess success = new EmailSuccess(recipient, _id, status, reason);
+                            successes.Add(success);
+                        }
+                        else
+                        {
+                            failedRecipientCount++;
+                            //send failure to failures list
+                            string message = string.Format("There was a problem whilst {0}. Message Status: {1}", "sending the email", status);
+                            Recipient recipient = this.Recipients.Where(d => d.EmailAddress.Equals(email, StringComparison.InvariantCultureIgnoreCase)).First();
+                            EmailFailure failure = new EmailFailure(recipient, message);
+                            failures.Add(failure);
+                        }
+
+                    }
+                    catch
+                    {
+                        //send failure to failures list
+                        string message = string.Format("There was a problem whilst {0}. Message Status: {1}", "sending the email", status);
+                        Recipient recipient = new Recipient("");
+                        EmailFailure failure = new EmailFailure(recipient, message);
+                        failures.Add(failure);
+                    }
+
+                }
+            }
+            catch (Exception ex)
+            {
+                //Entire collection of attempted recipients has failed (could be for a number reasons - check error message).
+                string message = ex.Message;
+
+                try
+                {
+                    // An inner exception usually carries the more specific cause from the HTTP
+                    // layer, so its message is preferred.
+                    if (ex.InnerException != null)
+                    {
+                        message = ex.InnerException.Message;
+                    }
+                }
+                catch
+                {
+
+                }
+
+                // Any exception in this block, including one raised while parsing the response,
+                // marks every recipient as failed.
+                failedRecipientCount = Recipients.Count;
+
+                foreach (Recipient recipient in Recipients)
+                {
+                    
+                    failures.Add(new EmailFailure(recipient, string.Format("There was a problem whilst {0}. Message: {1}", "sending the email", message)));
+                }
+           
+                originalRequestFailed = true;
+            }
+
+            return Utilities.ReturnOutcome(attemptedRecipientCount, 
+                                        successfulRecipientCount, 
+                                        failedRecipientCount, 
+                                        failures, 
+                                        originalRequestFailed, 
+                                        rawResponse, 
+                                        successes);
+        }
+
+        #endregion public methods
+
+        #region private methods
+
+        /// <summary>
+        /// Every constructor must call this before adding recipients, because it creates the lists.
+        /// From is still null when it runs, so the default From is always set here, and the
+        /// constructor then assigns its own from argument over it.
+        /// </summary>
+        private void SetDefaultValues()
+        {
+            Recipients = new List<Recipient>();
+            Attachments = new List<Attachment>();
+            Headers = new List<EmailHeader>();
+            GlobalMergeVars = new List<GlobalMergeVar>();
+            MergeVars = new List<MergeVar>();
+            GoogleAnalyticsDomains = new List<string>();
+
+            if (string.IsNullOrEmpty(From))
+            {
+                From = Utilities.GetDefaultFrom();
+            }
+
+            TrackOpens = true;
+            TrackClicks = true;
+            BulkSending = true;
+
+            //Upper-case statuses; these are the only statuses that should be allowed - if the status is anything else, then that counts as a failure.
+            GoodStatuses = new List<string> { "QUEUED", "SENT" };
+
+        }
+
+        /// <summary>
+        /// This builds the JSON body for the messages endpoints by hand. Every string value goes
+        /// through JsonEscape, and boolean values are written unquoted through boolPair. The key is
+        /// read again here, so it must still be configured when Send calls this method.
+        /// </summary>
+        private String ToRequest()
+        {
+            StringBuilder xmlRequest = new StringBuilder();
+
+            // Every entry is written with a trailing comma and space; firstPair and boolPairFinal
+            // omit the comma for the last entry of an object, and the later Remove calls trim the
+            // comma left after the last item of each list.
+            string pair = "\"{0}\": \"{1}\", ";
+            string firstPair = "\"{0}\": \"{1}\" ";
+            string boolPair = "\"{0}\": {1}, ";
+            string boolPairFinal = "\"{0}\": {1} ";
+
+            string key = ConfigurationManager.AppSettings["EE.MandrillKey"].ToString();
+
+            xmlRequest.Append("{ ");
+            // A null value passed to AppendFormat is formatted as an empty string. So a null body,
+            // subject or name is sent as "".
+            xmlRequest.AppendFormat(pair, "key", JsonEscape(key));
+
+            if (MandrillEmailType == Constants.MandrillEmailType.Template)
+            {
+                xmlRequest.AppendFormat(pair, "template_name", JsonEscape(MandrillTemplate.Name));
+                
+                xmlRequest.Append("    \"template_content\": [ ");
+                if (MandrillTemplate.TemplateContents.Count > 0)
+                {
+                    foreach (TemplateContent content in MandrillTemplate.TemplateContents)
+                    {
+                        xmlRequest.Append("{");
+                        xmlRequest.AppendFormat(pair, "name", JsonEscape(content.Name));
+                        xmlRequest.AppendFormat(firstPair, "content", JsonEscape(content.Content));
+                        xmlRequest.Append("},");
+                    }
+                    // This only runs when at least one content object was written. Otherwise the
+                    // character removed would be the space after "[" rather than a comma.
+                    xmlRequest.Remove(xmlRequest.Length - 1, 1);
+                }
+                xmlRequest.Append("  ],");
+            }
+
+            xmlRequest.Append("\"message\": { ");
+
+            xmlRequest.AppendFormat(pair, "html", JsonEscape(HTMLBodyText));
+            xmlRequest.AppendFormat(pair, "text", JsonEscape(PlainTextBodyText));
+            xmlRequest.AppendFormat(pair, "subject", JsonEscape(Subject));
+            xmlRequest.AppendFormat(pair, "from_email", JsonEscape(From));
+            xmlRequest.AppendFormat(pair, "from_name", JsonEscape(FromName));
+
+            xmlRequest.Append(" \"to\": [  ");
+
+            foreach (Recipient recipient in Recipients)
+            {
+                xmlRequest.Append("{");
+
+                xmlRequest.AppendFormat(pair, "email", JsonEscape(recipient.EmailAddress));
+
+                if (!string.IsNullOrEmpty(recipient.DisplayName))
+                {
+                    xmlRequest.AppendFormat(pair, "name", JsonEscape(recipient.DisplayName));
+                }
+
+                xmlRequest.AppendFormat(firstPair, "type", "to");
+
+                xmlRequest.Append("},");
+            }
+
+            // This removes the comma after the last recipient object. With no recipients the last
+            // character is one of the two spaces after "[", so the array stays empty and still
+            // well formed.
+            xmlRequest.Remove(xmlRequest.Length - 1, 1);
+
+            xmlRequest.Append("  ], ");
+
+            if (Headers.Count > 0)
+            {
+                xmlRequest.Append("\"headers\": { ");
+
+                foreach (EmailHeader emailHeader in Headers)
+                {
+                    xmlRequest.AppendFormat(pair, JsonEscape(emailHeader.Name), JsonEscape(emailHeader.Content));
+                }
+
+                // Each header pair ends in ", ", which is two characters, so both are cut before
+                // the closing brace.
+                xmlRequest.Remove(xmlRequest.Length - 2, 2);
+                xmlRequest.Append(" }, ");
+
+            }
+
+            // bool.ToString() gives "True" or "False", and JSON literals must be lower case.
+            xmlRequest.AppendFormat(boolPair, "track_opens", TrackOpens.ToString().ToLower());
+            xmlRequest.AppendFormat(boolPair, "track_clicks", TrackClicks.ToString().ToLower());
+            xmlRequest.AppendFormat(boolPair, "auto_text", "true");
+            xmlRequest.AppendFormat(boolPair, "url_strip_qs", "true");
+
+            // When BulkSending is set, preserve_recipients is false, so each recipient gets a
+            // message that does not list the other recipients. SetDefaultValues always sets
+            // BulkSending to true.
+            if (BulkSending)
+            {
+                xmlRequest.AppendFormat(boolPair, "preserve_recipients", "false");
+            }
+            else
+            {
+                xmlRequest.AppendFormat(boolPair, "preserve_recipients", "true");
+            }
+
+            //Handle merge vars
+            if (GlobalMergeVars.Count == 0 && MergeVars.Count == 0)
+            {
+                xmlRequest.AppendFormat(boolPair, "merge", "false");
+            }
+            else
+            {
+                xmlRequest.AppendFormat(boolPair, "merge", "true");
+
+                if (GlobalMergeVars.Count > 0)
+                {
+                    xmlRequest.Append("    \"global_merge_vars\": [ ");
+                    foreach (GlobalMergeVar globalMergeVar in GlobalMergeVars)
+                    {
+                        xmlRequest.Append("{");
+                        xmlRequest.AppendFormat(pair, "name", JsonEscape(globalMergeVar.Name));
+                        xmlRequest.AppendFormat(firstPair, "content", JsonEscape(globalMergeVar.Content));
+                        xmlRequest.Append("},");
+                    }
+                    // This removes the comma after the last global merge var object. The block is
+                    // entered only when the list is non-empty, so a comma is always there to
+                    // remove.
+                    xmlRequest.Remove(xmlRequest.Length - 1, 1);
+                    xmlRequest.Append("  ],");
+                }
+
+                if (MergeVars.Count > 0)
+                {
+                    xmlRequest.Append("    \"merge_vars\": [ ");
+                    foreach (MergeVar mergeVar in MergeVars)
+                    {
+                        xmlRequest.Append("{");
+
+                        xmlRequest.AppendFormat(pair, "rcpt", JsonEscape(mergeVar.Recipient));
+                        xmlRequest.Append("\"vars\": [");
+                        foreach (Var var in mergeVar.Vars)
+                        {
+                            xmlRequest.Append("{");
+                            xmlRequest.AppendFormat(pair, "name", JsonEscape(var.Name));
+                            xmlRequest.AppendFormat(firstPair, "content", JsonEscape(var.Content));
+                            xmlRequest.Append("},");
+                        }
+
+                        // A recipient whose Vars list is empty writes "vars": [] with nothing to
+                        // trim. Trimming anyway would eat the "[".
+                        if (mergeVar.Vars.Count > 0)
+                        {
+                            xmlRequest.Remove(xmlRequest.Length - 1, 1);
+                        }
+                        xmlRequest.Append("]},");
+                    }
+
+                    if(MergeVars.Count > 0)
+                    {
+                        xmlRequest.Remove(xmlRequest.Length-1, 1);
+                    }
+                    xmlRequest.Append("  ],");
+                }
+                
+            }
+
+
+            if (GoogleAnalyticsDomains.Count > 0)
+            {
+                xmlRequest.Append("\"google_analytics_domains\": [ ");
+                foreach (string domain in GoogleAnalyticsDomains)
+                {
+                    xmlRequest.Append("\"");
+                    xmlRequest.Append(JsonEscape(domain));
+                    xmlRequest.Append("\",");
+                }
+                // This removes the comma after the last quoted domain. The domains are written as
+                // a bare JSON string array, not as name/value pairs.
+                xmlRequest.Remove(xmlRequest.Length - 1, 1);
+                xmlRequest.Append(" ], ");
+            }
+
+            if (!string.IsNullOrEmpty(GoogleAnalyticsCampaign))
+            {
+                xmlRequest.AppendFormat(pair, "google_analytics_campaign", JsonEscape(GoogleAnalyticsCampaign));
+            }
+
+            if (Attachments.Count > 0)
+            {
+                xmlRequest.Append("\"attachments\": [");
+
+                foreach (Attachment attachment in Attachments)
+                {
+                    xmlRequest.Append("{");
+
+                    xmlRequest.AppendFormat(pair, "type", JsonEscape(attachment.MimeType));
+                    xmlRequest.AppendFormat(pair, "name", JsonEscape(attachment.FileName));
+                    xmlRequest.AppendFormat(firstPair, "content", JsonEscape(attachment.Base64Encoded));
+
+                    xmlRequest.Append("},");
+                }
+
+                xmlRequest.Remove(xmlRequest.Length - 1, 1);
+
+                xmlRequest.Append("]");
+            }
+            else
+            {
+                // With no attachments, the body ends with a separator from whichever block came
+                // last, such as "false, " or "  ],". This Remove drops only the last character, so
+                // "false, " becomes "false," and the check below removes the comma, while "  ],"
+                // becomes "  ]" and the check below does nothing.
+                xmlRequest.Remove(xmlRequest.Length - 1, 1);
+            }
+
+            // This is the second half of the trim above. It guarantees the "message" object never
+            // ends with a comma before its closing brace.
+            if (xmlRequest[xmlRequest.Length - 1].ToString().Equals(",", StringComparison.InvariantCultureIgnoreCase))
+            {
+                xmlRequest.Remove(xmlRequest.Length - 1, 1);
+            }
+
+            xmlRequest.Append("}, ");
+
+            // The message is queued asynchronously. The per-recipient statuses in the response can
+            // therefore be "queued" rather than "sent", which is why both statuses count as
+            // success.
+            xmlRequest.AppendFormat(boolPairFinal, "async", "true");
+
+            xmlRequest.Append(" }");
+
+            return xmlRequest.ToString();
+        }
+
+        /// <summary>
+        /// This escapes a string for use inside a JSON string literal. A null input returns null,
+        /// and the caller's AppendFormat then writes it as empty.
+        /// </summary>
+        private static string JsonEscape(string value)
+        {
+            if (value == null)
+            {
+                return null;
+            }
+
+            StringBuilder escaped = new StringBuilder(value.Length);
+            foreach (char c in value)
+            {
+                switch (c)
+                {
+                    case '"': escaped.Append("\\\""); break;
+                    case '\\': escaped.Append("\\\\"); break;
+                    case '\n': escaped.Append("\\n"); break;
+                    case '\r': escaped.Append("\\r"); break;
+                    case '\t': escaped.Append("\\t"); break;
+                    case '\b': escaped.Append("\\b"); break;
+                    case '\f': escaped.Append("\\f"); break;
+                    default:
+                        if (c < ' ' || c == '\u2028' || c == '\u2029')
+                        {
+                            escaped.AppendFormat("\\u{0:x4}", (int)c);
+                        }
+                        else
+                        {
+                            escaped.Append(c);
+                        }
+                        break;
+                }
+            }
+            return escaped.ToString();
+        }
+
+        #endregion private methods
+    }
+}

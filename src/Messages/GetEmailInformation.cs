@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using EasyEmailForMandrill.Messages.EmailInformation;
+
+namespace EasyEmailForMandrill.Messages
+{
+    public class GetEmailInformation
+    {
+		#region Properties 
+
+		string _MandrillKey;
+		string _ID;
+		SentEmailInformation _SentEmailInformation;
+		XmlDocument _RawXMLAccountInformation;
+
+		private string MandrillKey { get { return _MandrillKey; } set { _MandrillKey = value; } }
+		private string ID { get { return _ID; } set { _ID = value; } }
+		public SentEmailInformation SentEmailInformation { get { return _SentEmailInformation; } set { _SentEmailInformation = value; } }
+		public XmlDocument RawXMLAccountInformation { get { return _RawXMLAccountInformation; } set { _RawXMLAccountInformation = value; } }
+
+		#endregion
+
+		public GetEmailInformation(string id)
+		{
+			MandrillKey = ConfigurationManager.AppSettings["EE.MandrillKey"].ToString();
+			ID = id;
+			SentEmailInformation = new SentEmailInformation();
+			Process();
+
+		}
+
+		void Process()
+		{
+
+
+			string requestAsString = ToRequest();
+			string url = "https://mandrillapp.com/api/1.0//messages/info.xml";
+			HTTPPostHelper httpPost = new HTTPPostHelper();
+			RawXMLAccountInformation = httpPost.HTTPPost(url, requestAsString);
+
+			try
+			{
+				XmlElement xmlResult = (XmlElement)RawXMLAccountInformation["result"];
+				SentEmailInformation.TimeStamp = xmlResult["ts"].InnerText;
+				SentEmailInformation.ID = xmlResult["_id"].InnerText;
+				SentEmailInformation.Sender = xmlResult["sender"].InnerText;
+				SentEmailInformation.Template = xmlResult["template"].InnerText;
+				SentEmailInformation.Subject = xmlResult["subject"].InnerText;
+				SentEmailInformation.Email = xmlResult["email"].InnerText;
+				SentEmailInformation.NumberOfOpens = Convert.ToInt32(xmlResult["opens"].InnerText);
+				SentEmailInformation.NumberOfClicks = Convert.ToInt32(xmlResult["clicks"].InnerText);
+				SentEmailInformation.State = xmlResult["state"].InnerText;
+				
+				SentEmailInformation.Tags = new List<string>();
+				if (xmlResult["tags"] != null)
+				{
+					foreach (var tag in xmlResult["tags"].GetElementsByTagName("value"))
+					{
+						XmlElement x = (XmlElement)tag;
+						SentEmailInformation.Tags.Add(x.InnerText);
+					}
+				}
+
+				SentEmailInformation.MetaData = new List<EasyEmailForMandrill.Messages.EmailInformation.MetaData>();
+				if (xmlResult["metadata"] != null)
+				{
+					foreach (var tag in xmlResult["metadata"].GetElementsByTagName("value"))
+					{
+						XmlElement x = (XmlElement)tag;
+						SentEmailInformation.MetaData.Add(new EasyEmailForMandrill.Messages.EmailInformation.MetaData()
+						{
+							UserID = x["user_id"].InnerText,
+							Website = x["website"].InnerText
+						});
+					}
+				}
+
+				SentEmailInformation.SMTPEvents = new List<SMTPEvent>();
+				if (xmlResult["smtp_events"] != null)
+				{
+					foreach (var tag in xmlResult["smtp_events"].GetElementsByTagName("value"))
+					{
+						XmlElement x = (XmlElement)tag;
+						SentEmailInformation.SMTPEvents.Add(new SMTPEvent()
+						{
+							TimeStamp = x["ts"].InnerText,
+							Information = x["diag"].InnerText,
+							Type = x["type"].InnerText
+						});
+					}
+				}
+
+				SentEmailInformation.Opens = new List<OpenInformation>();
+				if (xmlResult["opens_detail"] != null)
+				{
+					foreach (var tag in xmlResult["opens_detail"].GetElementsByTagName("value"))
+					{
+						XmlElement x = (XmlElement)tag;
+						SentEmailInformation.Opens.Add(new OpenInformation()
+						{
+							IPAddress = x["ip"].InnerText,
+							Location = x["location"].InnerText,
+							TimeStamp = x["ts"].InnerText,
+							UserAgent = x["ua"].InnerText
+						});
+					}
+				}
+
+				SentEmailInformation.Clicks = new List<ClickInformation>();
+				if (xmlResult["clicks_detail"] != null)
+				{
+					foreach (var tag in xmlResult["clicks_detail"].GetElementsByTagName("value"))
+					{
+						XmlElement x = (XmlElement)tag;
+						SentEmailInformation.Clicks.Add(new ClickInformation()
+						{
+							IPAddress = x["ip"].InnerText,
+							Location = x["location"].InnerText,
+							TimeStamp = x["ts"].InnerText,
+							URL = x["url"].InnerText,
+							UserAgent = x["ua"].InnerText
+						});
+					}
+				}
+
+				SentEmailInformation.Resends = new List<Resend>();
+				if (xmlResult["resends"] != null)
+				{
+					foreach (var tag in xmlResult["resends"].GetElementsByTagName("value"))
+					{
+						XmlElement x = (XmlElement)tag;
+						SentEmailInformation.Resends.Add(new Resend()
+						{
+							Email = x["email"].InnerText,
+							TimeStamp = x["ts"].InnerText,
+						});
+					}
+				}
+				
+			}
+			catch { }
+		}
+
+		string ToRequest()
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			string argFormat = "\"{0}\": \"{1}\", ";
+			string lastArgFormat = "\"{0}\": \"{1}\" ";
+
+			stringBuilder.Append("{ ");
+			stringBuilder.AppendFormat(argFormat, "key", MandrillKey);
+			stringBuilder.AppendFormat(lastArgFormat, "id", ID);
+			stringBuilder.Append("} ");
+
+			return stringBuilder.ToString();
+		}
+    }
+}
