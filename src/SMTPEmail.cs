@@ -353,7 +353,7 @@ namespace EasyEmailForMandrill
 						{
 							foreach (string attachmentPath in Attachments)
 							{
-								mail.Attachments.Add(new Attachment(attachmentPath));
+								mail.Attachments.Add(new System.Net.Mail.Attachment(attachmentPath));
 							}
 						}
 
