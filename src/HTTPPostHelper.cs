@@ -4,6 +4,7 @@ using System.IO;
 using System.Xml;
 using System.Collections.Generic;
 using System.Text;
+using System.Configuration;
 
 namespace EasyEmailForMandrill
 {
@@ -28,6 +29,13 @@ namespace EasyEmailForMandrill
             };
 
             string destinationURL = destination;
+
+            //A program may point every call at another server, e.g. a local stand-in, through EE.MandrillURL.
+            string mandrillURL = ConfigurationManager.AppSettings["EE.MandrillURL"];
+            if (!string.IsNullOrEmpty(mandrillURL))
+            {
+                destinationURL = destination.Replace("https://mandrillapp.com/api/1.0/", mandrillURL);
+            }
 
             //Clean the JSON, mainly for debug output, but better practice.
             string jsonContent = xml;
@@ -80,6 +88,8 @@ namespace EasyEmailForMandrill
 
                 //Set the string ready for being read => XML
                 response = reader.ReadToEnd();
+                //Closing the reader closes the response, which frees the connection for the next call.
+                reader.Close();
             }
             catch (WebException exception)
             {
@@ -87,6 +97,7 @@ namespace EasyEmailForMandrill
                 // this line then throws a NullReferenceException instead of the WebException.
                 reader = new StreamReader(exception.Response.GetResponseStream());
                 response = reader.ReadToEnd();
+                reader.Close();
             }
 
             //Load the contents of the response into an xml document

@@ -553,6 +553,11 @@ namespace EasyEmailForMandrill
 
             string key;
 
+            if (string.IsNullOrEmpty(From))
+            {
+                From = Utilities.GetDefaultFrom();
+            }
+
             try
             {
                 // A missing setting makes the indexer return null, so ToString throws. That is
@@ -736,8 +741,7 @@ namespace EasyEmailForMandrill
 
         /// <summary>
         /// Every constructor must call this before adding recipients, because it creates the lists.
-        /// From is still null when it runs, so the default From is always set here, and the
-        /// constructor then assigns its own from argument over it.
+        /// The default From is applied in Send, after the constructor has set its from argument.
         /// </summary>
         private void SetDefaultValues()
         {
@@ -747,11 +751,6 @@ namespace EasyEmailForMandrill
             GlobalMergeVars = new List<GlobalMergeVar>();
             MergeVars = new List<MergeVar>();
             GoogleAnalyticsDomains = new List<string>();
-
-            if (string.IsNullOrEmpty(From))
-            {
-                From = Utilities.GetDefaultFrom();
-            }
 
             TrackOpens = true;
             TrackClicks = true;

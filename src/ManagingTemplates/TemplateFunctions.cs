@@ -234,7 +234,7 @@ namespace EasyEmailForMandrill.ManagingTemplates
                 results.PublishCode = resultsElement["publish_code"].InnerText;
                 results.PublishSubject = resultsElement["publish_subject"].InnerText;
                 results.PublishFromEmail = resultsElement["publish_from_email"].InnerText;
-                results.PublishFromEmail = resultsElement["publish_from_name"].InnerText;
+                results.PublishFromName = resultsElement["publish_from_name"].InnerText;
                 results.PublishText = resultsElement["publish_text"].InnerText;
 
                 // Dates are kept as the raw text from the reply and are never parsed.

@@ -38,7 +38,7 @@ namespace EasyEmailForMandrill.Messages
 
 
 			string requestAsString = ToRequest();
-			string url = "https://mandrillapp.com/api/1.0//messages/info.xml";
+			string url = "https://mandrillapp.com/api/1.0/messages/info.xml";
 			HTTPPostHelper httpPost = new HTTPPostHelper();
 			RawXMLAccountInformation = httpPost.HTTPPost(url, requestAsString);
 
