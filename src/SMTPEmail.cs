@@ -373,6 +373,14 @@ namespace EasyEmailForMandrill
 							}
 						}
 
+						if (ReplyTo != null)
+						{
+							foreach (string replyTo in ReplyTo)
+							{
+								mail.ReplyToList.Add(replyTo);
+							}
+						}
+
 						MailPriority priority = default(MailPriority);
 						priority = Utilities.TranslatePriority(Priority);
 						mail.Priority = priority;

@@ -33,12 +33,6 @@ namespace Tests
             return ((IEnumerable)list).Cast<Dictionary<string, object>>().ToList();
         }
 
-        static string TempFile(string extension, string text)
-        {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension);
-            File.WriteAllText(path, text);
-            return path;
-        }
 
         [Fact]
         public void Send_WithHtmlAndTextBody_ReturnsTheServiceIds()
@@ -63,8 +57,8 @@ namespace Tests
         [Fact]
         public void Send_WithBodyFromTemplateFilesOrUris_ReplacesPlaceholders()
         {
-            string text = TempFile(".txt", "Hello {{name}}, from {{shop}}");
-            string html = TempFile(".html", "<b>Hello {{name}}</b>, from {{shop}}");
+            string text = Servers.TempFile(".txt", "Hello {{name}}, from {{shop}}");
+            string html = Servers.TempFile(".html", "<b>Hello {{name}}</b>, from {{shop}}");
             var sources = new[]
             {
                 new[] { text, html, Constants.TemplatePathType.FilePath.ToString() },
@@ -107,9 +101,9 @@ namespace Tests
         [Fact]
         public void Send_WithEveryMessageOption_PostsThemAll()
         {
-            string pdf = TempFile(".pdf", "%PDF-1.4 fake");
-            string png = TempFile(".png", "PNG bytes");
-            string txt = TempFile(".txt", "plain\r\ntext");
+            string pdf = Servers.TempFile(".pdf", "%PDF-1.4 fake");
+            string png = Servers.TempFile(".png", "PNG bytes");
+            string txt = Servers.TempFile(".txt", "plain\r\ntext");
             var email = new MandrillEmail(new Recipient("one@example.com"), null, "Options", "<p>*|GREETING|*</p>", "*|GREETING|*");
             email.AddRecipient(new Recipient("two@example.com"));
             email.SetFromName("The Shop");
@@ -205,14 +199,14 @@ namespace Tests
         [Fact]
         public void InvalidStatus_BecomesAFailure()
         {
-            string outcome = Servers.RunWithSettings(Settings(true), SendToAnInvalidAddress);
+            string outcome = Servers.RunWithConfig(Settings(true), SendToAnInvalidAddress);
 
             Assert.Equal("1 sent, 1 failed, failure: not-an-address: There was a problem whilst sending the email. Message Status: invalid", outcome);
         }
 
         static string Settings(bool withKey)
         {
-            return (withKey ? "<add key=\"EE.MandrillKey\" value=\"test-key\" />" : "") + "<add key=\"EE.MandrillURL\" value=\"http://127.0.0.1:5081/api/1.0/\" />";
+            return "<appSettings>" + (withKey ? "<add key=\"EE.MandrillKey\" value=\"test-key\" />" : "") + "<add key=\"EE.MandrillURL\" value=\"http://127.0.0.1:5081/api/1.0/\" /></appSettings>";
         }
 
         static void SendToAnInvalidAddress()
@@ -225,7 +219,7 @@ namespace Tests
         [Fact]
         public void NoKey_FailsEveryRecipient()
         {
-            string outcome = Servers.RunWithSettings(Settings(false), SendWithoutKey);
+            string outcome = Servers.RunWithConfig(Settings(false), SendWithoutKey);
 
             Assert.Equal("True 2 0 No Mandrill Key was found. There was a problem whilst sending the email. Message: No Mandrill Key was found.", outcome);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Stubs;
 
@@ -12,6 +13,8 @@ namespace Tests
     static class Servers
     {
         public static readonly MandrillStub Mandrill = StartMandrill();
+        static Process smtpServer;
+        public static readonly string MailDir = StartSmtp();
 
         static MandrillStub StartMandrill()
         {
@@ -21,14 +24,41 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs a static method in a new AppDomain whose config holds only the given appSettings, and
+        /// Starts Debian's aiosmtpd as the SMTP server, storing each mail it receives in a maildir. It stops
+        /// when its standard input closes, that is when the test process ends.
+        /// </summary>
+        static string StartSmtp()
+        {
+            string mailDir = Path.Combine(Path.GetTempPath(), "easyemail-tests-" + Guid.NewGuid().ToString("N"));
+            string script = "import sys; from aiosmtpd.controller import Controller; from aiosmtpd.handlers import Mailbox; "
+                + "c = Controller(Mailbox(sys.argv[1]), hostname='127.0.0.1', port=2526); c.start(); print('ready', flush=True); sys.stdin.read(); c.stop()";
+            smtpServer = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-c \"" + script + "\" " + mailDir)
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            });
+            if (smtpServer.StandardOutput.ReadLine() != "ready")
+            {
+                throw new Exception("The SMTP server did not start.");
+            }
+            return mailDir;
+        }
+
+        public static string TempFile(string name, string text)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>
+        /// Runs a static method in a new AppDomain whose config file holds only the given sections, and
         /// returns what the method stored with AppDomain.CurrentDomain.SetData("result", ...).
         /// </summary>
-        public static string RunWithSettings(string appSettings, CrossAppDomainDelegate method)
+        public static string RunWithConfig(string sections, CrossAppDomainDelegate method)
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
             string config = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".config");
-            File.WriteAllText(config, "<configuration><appSettings>" + appSettings + "</appSettings></configuration>");
+            File.WriteAllText(config, "<configuration>" + sections + "</configuration>");
             AppDomain domain = AppDomain.CreateDomain("settings", null, new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = config });
             try
             {
