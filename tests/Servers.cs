@@ -13,12 +13,21 @@ namespace Tests
     static class Servers
     {
         public static readonly MandrillStub Mandrill = StartMandrill();
+        public static readonly SqlServerStub SqlServer = StartSqlServer();
         static Process smtpServer;
         public static readonly string MailDir = StartSmtp();
 
         static MandrillStub StartMandrill()
         {
             var stub = new MandrillStub(5081, "test-key");
+            stub.Start();
+            return stub;
+        }
+
+        static SqlServerStub StartSqlServer()
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            var stub = new SqlServerStub(14331, new[] { Path.Combine(folder, "EasyEmail_EmailTemplates.sql"), Path.Combine(folder, "TemplateRows.sql") });
             stub.Start();
             return stub;
         }
