@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using EasyEmailForMandrill;
 using MimeKit;
@@ -39,7 +38,7 @@ namespace Tests
 
                 EasyEmailResponse response = email.Send();
 
-                var message = (Dictionary<string, object>)Servers.Mandrill.SentRequest(response.EmailSent[0].ID)["message"];
+                Dictionary<string, object> message = Servers.Arrived(response);
                 Assert.Equal(request.Item2, new[] { message["subject"], message["html"], message["text"] });
             }
         }
@@ -49,16 +48,13 @@ namespace Tests
         {
             foreach (var request in Requests())
             {
-                foreach (string old in Directory.GetFiles(Path.Combine(Servers.MailDir, "new")))
-                {
-                    File.Delete(old);
-                }
+                Servers.ClearMail();
                 var email = new SMTPEmail("ann@example.com", "shop@example.com", request.Item1());
                 email.AddContent(new EmailContent("{{name}}", "Ann"));
 
                 email.Send();
 
-                MimeMessage mail = MimeMessage.Load(Directory.GetFiles(Path.Combine(Servers.MailDir, "new")).Single());
+                MimeMessage mail = Servers.ReceivedMail().Single();
                 Assert.Equal(request.Item2, new[] { mail.Subject, mail.HtmlBody.TrimEnd(), mail.TextBody.TrimEnd() });
             }
         }

@@ -20,14 +20,6 @@ namespace Tests
             GC.KeepAlive(Servers.Mandrill);
         }
 
-        /// <summary>
-        /// The message object that reached the Mandrill stand-in for the first recipient of a send.
-        /// </summary>
-        static Dictionary<string, object> Arrived(EasyEmailResponse response)
-        {
-            return (Dictionary<string, object>)Servers.Mandrill.SentRequest(response.EmailSent[0].ID)["message"];
-        }
-
         static List<Dictionary<string, object>> Items(object list)
         {
             return ((IEnumerable)list).Cast<Dictionary<string, object>>().ToList();
@@ -46,7 +38,7 @@ namespace Tests
             Assert.Equal("Out of 1 emails to be sent 1 were sent and 0 failed.", response.Message);
             Assert.Equal("sent", response.EmailSent[0].Status);
             Assert.Equal("jane@example.com", response.EmailSent[0].Recipient.EmailAddress);
-            Dictionary<string, object> message = Arrived(response);
+            Dictionary<string, object> message = Servers.Arrived(response);
             Assert.Equal("<p>Thanks</p>", message["html"]);
             Assert.Equal("Thanks", message["text"]);
             Assert.Equal("Your order", message["subject"]);
@@ -71,7 +63,7 @@ namespace Tests
                 email.AddContent(new EmailContent("{{name}}", "Ann"));
                 email.AddContent(new List<EmailContent> { new EmailContent("{{shop}}", "The Shop") });
 
-                Dictionary<string, object> message = Arrived(email.Send());
+                Dictionary<string, object> message = Servers.Arrived(email.Send());
 
                 Assert.Equal("<b>Hello Ann</b>, from The Shop", message["html"]);
                 Assert.Equal("Hello Ann, from The Shop", message["text"]);
@@ -123,7 +115,7 @@ namespace Tests
             EasyEmailResponse response = email.Send();
 
             Assert.Equal(2, response.NumberOfEmailsSent);
-            Dictionary<string, object> message = Arrived(response);
+            Dictionary<string, object> message = Servers.Arrived(response);
             Assert.Equal("default@example.com", message["from_email"]);
             Assert.Equal("The Shop", message["from_name"]);
             Assert.Equal(new[] { "one@example.com", "two@example.com" }, Items(message["to"]).Select(to => to["email"]));
@@ -167,7 +159,7 @@ namespace Tests
             email.AddGlobalMergeVar("LAST", "Smith");
             email.RemoveGlobalMergeVar("last");
 
-            Dictionary<string, object> message = Arrived(email.Send());
+            Dictionary<string, object> message = Servers.Arrived(email.Send());
 
             Dictionary<string, object> entry = Items(message["merge_vars"]).Single();
             Assert.Equal("a@example.com", entry["rcpt"]);
@@ -182,7 +174,7 @@ namespace Tests
             var email = new MandrillEmail(new Recipient("q@example.com", "O'Neil \"Q\""), "shop@example.com", "A \"quoted\" subject", body, body);
             email.AddGlobalMergeVar("NOTE", "line\nbreak");
 
-            Dictionary<string, object> message = Arrived(email.Send());
+            Dictionary<string, object> message = Servers.Arrived(email.Send());
 
             Assert.Equal(body, message["html"]);
             Assert.Equal("A \"quoted\" subject", message["subject"]);

@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using EasyEmailForMandrill;
+using MimeKit;
 using Stubs;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -15,7 +19,7 @@ namespace Tests
         public static readonly MandrillStub Mandrill = StartMandrill();
         public static readonly SqlServerStub SqlServer = StartSqlServer();
         static Process smtpServer;
-        public static readonly string MailDir = StartSmtp();
+        static readonly string MailDir = StartSmtp();
 
         static MandrillStub StartMandrill()
         {
@@ -50,6 +54,35 @@ namespace Tests
                 throw new Exception("The SMTP server did not start.");
             }
             return mailDir;
+        }
+
+        /// <summary>
+        /// The message object that reached the Mandrill stand-in for the first recipient of a send.
+        /// </summary>
+        public static Dictionary<string, object> Arrived(EasyEmailResponse response)
+        {
+            return (Dictionary<string, object>)Mandrill.SentRequest(response.EmailSent[0].ID)["message"];
+        }
+
+        /// <summary>
+        /// The files of the mails that the SMTP server received since the last ClearMail.
+        /// </summary>
+        public static string[] MailFiles()
+        {
+            return Directory.GetFiles(Path.Combine(MailDir, "new"));
+        }
+
+        public static List<MimeMessage> ReceivedMail()
+        {
+            return MailFiles().Select(path => MimeMessage.Load(path)).ToList();
+        }
+
+        public static void ClearMail()
+        {
+            foreach (string mail in MailFiles())
+            {
+                File.Delete(mail);
+            }
         }
 
         public static string TempFile(string name, string text)

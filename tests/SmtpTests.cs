@@ -13,18 +13,7 @@ namespace Tests
     {
         public SmtpTests()
         {
-            foreach (string mail in Directory.GetFiles(Path.Combine(Servers.MailDir, "new")))
-            {
-                File.Delete(mail);
-            }
-        }
-
-        /// <summary>
-        /// The mails that the SMTP server received, parsed.
-        /// </summary>
-        static List<MimeMessage> Received()
-        {
-            return Directory.GetFiles(Path.Combine(Servers.MailDir, "new")).Select(path => MimeMessage.Load(path)).ToList();
+            Servers.ClearMail();
         }
 
 
@@ -35,7 +24,7 @@ namespace Tests
 
             Assert.False(response.Errored);
             Assert.Equal("Out of 1 emails to be sent 1 were sent and 0 failed.", response.Message);
-            MimeMessage mail = Received().Single();
+            MimeMessage mail = Servers.ReceivedMail().Single();
             Assert.Equal("Hello", mail.Subject);
             Assert.Equal("from@example.com", mail.From.Mailboxes.Single().Address);
             Assert.Equal("to@example.com", mail.To.Mailboxes.Single().Address);
@@ -59,7 +48,7 @@ namespace Tests
 
             Assert.Equal(1, email.Send().NumberOfEmailsSent);
 
-            MimeMessage mail = Received().Single();
+            MimeMessage mail = Servers.ReceivedMail().Single();
             Assert.Equal("to@example.com, cc@example.com, bcc@example.com", mail.Headers["X-RcptTo"]);
             Assert.Equal("cc@example.com", mail.Cc.Mailboxes.Single().Address);
             Assert.Empty(mail.Bcc);
@@ -68,7 +57,7 @@ namespace Tests
             Assert.Equal("spring", mail.Headers["X-Campaign"]);
             // Mono writes the two views of a mail with attachments outside the MIME structure, so they are
             // looked for in the raw text.
-            string raw = File.ReadAllText(Directory.GetFiles(Path.Combine(Servers.MailDir, "new")).Single());
+            string raw = File.ReadAllText(Servers.MailFiles().Single());
             Assert.Contains("\n<p>Hi Ann</p>", raw);
             Assert.Contains("\nHi Ann", raw);
             var part = (MimePart)mail.Attachments.Single();
@@ -88,7 +77,7 @@ namespace Tests
 
             Assert.Equal(3, response.NumberOfEmailsSent);
             Assert.True(response.AllEmailsSent);
-            List<MimeMessage> mails = Received();
+            List<MimeMessage> mails = Servers.ReceivedMail();
             Assert.Equal(new[] { "a@example.com", "b@example.com", "c@example.com" }, mails.Select(m => m.To.Mailboxes.Single().Address).OrderBy(a => a));
             Assert.All(mails, m => Assert.Equal("default@example.com", m.From.Mailboxes.Single().Address));
         }
@@ -103,7 +92,7 @@ namespace Tests
 
             email.Send();
 
-            MimeMessage mail = Received().Single();
+            MimeMessage mail = Servers.ReceivedMail().Single();
             Assert.Equal("<h1>Dear Bob</h1>", mail.HtmlBody.TrimEnd());
             Assert.Equal("Dear Bob", mail.TextBody.TrimEnd());
         }
