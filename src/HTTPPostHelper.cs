@@ -69,6 +69,7 @@ namespace EasyEmailForMandrill
 
             //Write the JSON to the request stream.
             stream.Write(byteForm, 0, byteForm.Length);
+            stream.Close();
 
             //Set up a place to store the result
             string response = "";
@@ -93,8 +94,12 @@ namespace EasyEmailForMandrill
             }
             catch (WebException exception)
             {
-                // Response is null when no reply arrived at all (a timeout or DNS failure), so
-                // this line then throws a NullReferenceException instead of the WebException.
+                // Response is null when no reply arrived at all (a timeout or DNS failure); the
+                // WebException itself then goes to the caller.
+                if (exception.Response == null)
+                {
+                    throw;
+                }
                 reader = new StreamReader(exception.Response.GetResponseStream());
                 response = reader.ReadToEnd();
                 reader.Close();

@@ -159,13 +159,14 @@ namespace EasyEmailForMandrill
 
                 if (templatePathType == Constants.TemplatePathType.URI)
                 {
-                    WebClient client = new WebClient();
+                    using (WebClient client = new WebClient())
+                    {
+                        var data = client.DownloadData(templatePath_HTML);
+                        HTMLBody = Encoding.UTF8.GetString(data);
 
-                    var data = client.DownloadData(templatePath_HTML);
-                    HTMLBody = Encoding.UTF8.GetString(data);
-
-                    data = client.DownloadData(templatePath_PlainText);
-                    plainText = Encoding.UTF8.GetString(data);
+                        data = client.DownloadData(templatePath_PlainText);
+                        plainText = Encoding.UTF8.GetString(data);
+                    }
                 }
             }
             catch (Exception ex)
@@ -289,13 +290,14 @@ namespace EasyEmailForMandrill
 
                 if (templatePathType == Constants.TemplatePathType.URI)
                 {
-                    WebClient client = new WebClient();
+                    using (WebClient client = new WebClient())
+                    {
+                        var data = client.DownloadData(templatePath_HTML);
+                        HTMLBody = Encoding.UTF8.GetString(data);
 
-                    var data = client.DownloadData(templatePath_HTML);
-                    HTMLBody = Encoding.UTF8.GetString(data);
-
-                    data = client.DownloadData(templatePath_PlainText);
-                    plainText = Encoding.UTF8.GetString(data);
+                        data = client.DownloadData(templatePath_PlainText);
+                        plainText = Encoding.UTF8.GetString(data);
+                    }
                 }
             }
             catch (Exception ex)
@@ -350,6 +352,11 @@ namespace EasyEmailForMandrill
         /// <param name="emailContent">Placeholder (eg {{name}}) and the content to replace it with</param>
         public void AddContent(EmailContent emailContent)
         {
+            if (MandrillEmailType == Constants.MandrillEmailType.Template)
+            {
+                throw new Exception("Cannot add email contents to a Mandrill Template.");
+            }
+
             HTMLBodyText = HTMLBodyText.Replace(emailContent.Placeholder, emailContent.Content);
             PlainTextBodyText = PlainTextBodyText.Replace(emailContent.Placeholder, emailContent.Content);
         }
@@ -664,27 +671,28 @@ namespace EasyEmailForMandrill
                         // only "QUEUED" and "SENT".
                         if (GoodStatuses.Contains(status.ToUpperInvariant()))
                         {
-                            successfulRecipientCount++;
                             // First() throws when the returned email matches no recipient, even
                             // ignoring case. The catch below then records a failure against a
-                            // blank Recipient.
+                            // blank Recipient, so each entry is counted only once it is listed.
                             Recipient recipient = this.Recipients.Where(d => d.EmailAddress.Equals(email, StringComparison.InvariantCultureIgnoreCase)).First();
                             EmailSuccess success = new EmailSuccess(recipient, _id, status, reason);
                             successes.Add(success);
+                            successfulRecipientCount++;
                         }
                         else
                         {
-                            failedRecipientCount++;
                             //send failure to failures list
                             string message = string.Format("There was a problem whilst {0}. Message Status: {1}", "sending the email", status);
                             Recipient recipient = this.Recipients.Where(d => d.EmailAddress.Equals(email, StringComparison.InvariantCultureIgnoreCase)).First();
                             EmailFailure failure = new EmailFailure(recipient, message);
                             failures.Add(failure);
+                            failedRecipientCount++;
                         }
 
                     }
                     catch
                     {
+                        failedRecipientCount++;
                         //send failure to failures list
                         string message = string.Format("There was a problem whilst {0}. Message Status: {1}", "sending the email", status);
                         Recipient recipient = new Recipient("");

@@ -41,7 +41,7 @@ namespace EasyEmailForMandrill
 		{
 			get
 			{
-				return AlternateView.CreateAlternateViewFromString(HTMLBodyText, Encoding.ASCII, "text/html");
+				return AlternateView.CreateAlternateViewFromString(HTMLBodyText, Encoding.UTF8, "text/html");
 			}
 		}
 
@@ -49,7 +49,7 @@ namespace EasyEmailForMandrill
 		{
 			get
 			{
-				return AlternateView.CreateAlternateViewFromString(PlainTextBodyText, Encoding.ASCII, "text/plain");
+				return AlternateView.CreateAlternateViewFromString(PlainTextBodyText, Encoding.UTF8, "text/plain");
 			}
 		}
 
@@ -116,12 +116,14 @@ namespace EasyEmailForMandrill
 				}
 				if (templatePathType == Constants.TemplatePathType.URI)
 				{
-					WebClient client = new WebClient();
-					byte[] ab;
-					ab = client.DownloadData(templatePath_HTML);
-					htmlText = Encoding.UTF8.GetString(ab);
-					ab = client.DownloadData(templatePath_PlainText);
-					plainTextText = Encoding.UTF8.GetString(ab);
+					using (WebClient client = new WebClient())
+					{
+						byte[] ab;
+						ab = client.DownloadData(templatePath_HTML);
+						htmlText = Encoding.UTF8.GetString(ab);
+						ab = client.DownloadData(templatePath_PlainText);
+						plainTextText = Encoding.UTF8.GetString(ab);
+					}
 				}
 			}
 			catch (Exception ex)
@@ -200,12 +202,14 @@ namespace EasyEmailForMandrill
 				}
 				if (templatePathType == Constants.TemplatePathType.URI)
 				{
-					WebClient client = new WebClient();
-					byte[] ab;
-					ab = client.DownloadData(templatePath_HTML);
-					htmlText = Encoding.UTF8.GetString(ab);
-					ab = client.DownloadData(templatePath_PlainText);
-					plainTextText = Encoding.UTF8.GetString(ab);
+					using (WebClient client = new WebClient())
+					{
+						byte[] ab;
+						ab = client.DownloadData(templatePath_HTML);
+						htmlText = Encoding.UTF8.GetString(ab);
+						ab = client.DownloadData(templatePath_PlainText);
+						plainTextText = Encoding.UTF8.GetString(ab);
+					}
 				}
 			}
 			catch (Exception ex)
@@ -332,6 +336,8 @@ namespace EasyEmailForMandrill
 			List<EmailSuccess> successes = new List<EmailSuccess>();
 
 			bool hasFailure = false;
+			// The CC and BCC addresses get one copy in all, on the first mail that is sent, not one per To address.
+			bool copiesSent = false;
 
 			if (string.IsNullOrEmpty(From))
 			{
@@ -357,7 +363,7 @@ namespace EasyEmailForMandrill
 							}
 						}
 
-						if (CC != null)
+						if (CC != null && !copiesSent)
 						{
 							foreach (string carbonCopy in CC)
 							{
@@ -365,7 +371,7 @@ namespace EasyEmailForMandrill
 							}
 						}
 
-						if (BCC != null)
+						if (BCC != null && !copiesSent)
 						{
 							foreach (string blindCarbonCopy in BCC)
 							{
@@ -390,10 +396,14 @@ namespace EasyEmailForMandrill
 							mail.Headers.Add(Utilities.EmailHeaderListToNameValueCollection(Headers));
 						}
 
-						SmtpClient smtp = new SmtpClient();
-						smtp.Send(mail);
+						using (SmtpClient smtp = new SmtpClient())
+						{
+							smtp.Send(mail);
+						}
+						copiesSent = true;
 
 						sentQty++;
+						successes.Add(new EmailSuccess(new Recipient(to), null, "sent", null));
 					}
 					finally
 					{

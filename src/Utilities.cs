@@ -19,12 +19,12 @@ namespace EasyEmailForMandrill
         internal static string GetDefaultFrom()
         {
 
-            // AppSettings returns null for a missing key rather than throwing, so this catch does
-            // not cover a missing EE.DefaultFrom and callers may receive null.
+            // AppSettings returns null for a missing key, so ToString throws and the catch reports
+            // the missing EE.DefaultFrom.
             try
             {
                 //Return the value stored in the configuration file, which should have validated upon password, but wrapped just in case
-                return ConfigurationManager.AppSettings["EE.DefaultFrom"];
+                return ConfigurationManager.AppSettings["EE.DefaultFrom"].ToString();
             }
             catch (Exception)
             {

@@ -279,9 +279,8 @@ namespace Tests
             Assert.Equal(before + 2, account.AllTimeSendSummary.Sent);
             Assert.True(account.TodaySendSummary.Sent >= 2);
 
-            var wrongKey = new AccountInformation("wrong-key");
-            Assert.Null(wrongKey.UserName);
-            Assert.Equal("Invalid_Key", wrongKey.RawXMLAccountInformation["error"]["name"].InnerText);
+            var error = Assert.Throws<Exception>(() => new AccountInformation("wrong-key"));
+            Assert.Equal("There was a problem whilst reading the account information. Message: Invalid API key", error.Message);
         }
 
         [Fact]
@@ -298,7 +297,8 @@ namespace Tests
             Assert.Equal("shop@example.com", info.Sender);
             Assert.Equal("sent", info.State);
             Assert.Empty(info.Tags);
-            Assert.Null(new GetEmailInformation("unknown-id").SentEmailInformation.ID);
+            var error = Assert.Throws<Exception>(() => new GetEmailInformation("unknown-id"));
+            Assert.Equal("There was a problem whilst reading the email information. Message: No message exists with the id 'unknown-id'", error.Message);
         }
     }
 }

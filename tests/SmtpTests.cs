@@ -20,7 +20,7 @@ namespace Tests
         [Fact]
         public void Send_WithBody_ArrivesAtTheServer()
         {
-            EasyEmailResponse response = new SMTPEmail("to@example.com", "from@example.com", "Hello", "Plain body").Send();
+            EasyEmailResponse response = new SMTPEmail("to@example.com", "from@example.com", "Hello", "Plain body, crème brûlée").Send();
 
             Assert.False(response.Errored);
             Assert.Equal("Out of 1 emails to be sent 1 were sent and 0 failed.", response.Message);
@@ -28,8 +28,8 @@ namespace Tests
             Assert.Equal("Hello", mail.Subject);
             Assert.Equal("from@example.com", mail.From.Mailboxes.Single().Address);
             Assert.Equal("to@example.com", mail.To.Mailboxes.Single().Address);
-            Assert.Equal("Plain body", mail.TextBody.TrimEnd());
-            Assert.Equal("Plain body", mail.HtmlBody.TrimEnd());
+            Assert.Equal("Plain body, crème brûlée", mail.TextBody.TrimEnd());
+            Assert.Equal("Plain body, crème brûlée", mail.HtmlBody.TrimEnd());
         }
 
         [Fact]
@@ -68,10 +68,12 @@ namespace Tests
         }
 
         [Fact]
-        public void Send_ToAList_SendsOneMailEach_FromTheDefaultSender()
+        public void Send_ToAList_SendsOneMailEach_FromTheDefaultSender_AndOneCopyToCCAndBCC()
         {
             var email = new SMTPEmail(new List<string> { "a@example.com", "b@example.com" }, null, "List", "<b>Hi</b>", "Hi");
             email.AddRecipient("c@example.com");
+            email.AddCC("cc@example.com");
+            email.AddBCC("bcc@example.com");
 
             EasyEmailResponse response = email.Send();
 
@@ -80,6 +82,8 @@ namespace Tests
             List<MimeMessage> mails = Servers.ReceivedMail();
             Assert.Equal(new[] { "a@example.com", "b@example.com", "c@example.com" }, mails.Select(m => m.To.Mailboxes.Single().Address).OrderBy(a => a));
             Assert.All(mails, m => Assert.Equal("default@example.com", m.From.Mailboxes.Single().Address));
+            Assert.Equal(new[] { "a@example.com", "b@example.com", "bcc@example.com", "c@example.com", "cc@example.com" },
+                mails.SelectMany(m => m.Headers["X-RcptTo"].Split(new[] { ", " }, StringSplitOptions.None)).OrderBy(a => a));
         }
 
         [Fact]

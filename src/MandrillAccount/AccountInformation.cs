@@ -73,11 +73,10 @@ namespace EasyEmailForMandrill.MandrillAccount
 
             var http = new HTTPPostHelper();
             var result = http.HTTPPost(url, RequestXML);
-            // Kept even when parsing below fails, so callers can inspect the raw reply.
+            // Set before parsing, which reads the reply from here.
             RawXMLAccountInformation = result;
 
-            // Any missing element or unparsable number is swallowed here; properties set before
-            // the failure keep their values and the rest stay null or zero.
+            // A missing element or unparsable number, as in an error reply, throws to the caller.
             try
             {
                 // - Populate properties.
@@ -88,8 +87,7 @@ namespace EasyEmailForMandrill.MandrillAccount
                 this.PublicID = RESULT["public_id"].InnerText;
                 this.Reputation = Convert.ToInt64(RESULT["reputation"].InnerText);
                 this.HourlyQuota = Convert.ToInt64(RESULT["hourly_quota"].InnerText);
-                // Backlog is parsed as Int32, so a value beyond int range throws and ends
-                // population at this point.
+                // Backlog is parsed as Int32, so a value beyond int range throws.
                 this.Backlog = Convert.ToInt32(RESULT["backlog"].InnerText);
 
                 XmlElement STATS = RESULT["stats"];
@@ -101,8 +99,11 @@ namespace EasyEmailForMandrill.MandrillAccount
                 this.Last90SendSummary = XMLToSendSummary(STATS["last_90_days"]);
                 this.AllTimeSendSummary = XMLToSendSummary(STATS["all_time"]);
             }
-            catch
+            catch (Exception exception)
             {
+                // An error reply has no result element; its own message tells why.
+                XmlElement error = RawXMLAccountInformation["error"];
+                throw new Exception(string.Format("There was a problem whilst {0}. Message: {1}", "reading the account information", error != null ? error["message"].InnerText : exception.Message));
             }
         }
 
@@ -123,7 +124,7 @@ namespace EasyEmailForMandrill.MandrillAccount
         }
 
         /// <summary>
-        /// Throws on a null element or a missing child, which the caller's catch absorbs; each
+        /// Throws on a null element or a missing child, which the caller's catch reports; each
         /// count must fit in an int.
         /// </summary>
         private SendSummary XMLToSendSummary(XmlElement XML)

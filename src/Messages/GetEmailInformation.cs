@@ -142,7 +142,12 @@ namespace EasyEmailForMandrill.Messages
 				}
 				
 			}
-			catch { }
+			catch (Exception exception)
+			{
+				// An error reply has no result element; its own message tells why.
+				XmlElement error = RawXMLAccountInformation["error"];
+				throw new Exception(string.Format("There was a problem whilst {0}. Message: {1}", "reading the email information", error != null ? error["message"].InnerText : exception.Message));
+			}
 		}
 
 		string ToRequest()
