@@ -336,8 +336,6 @@ namespace EasyEmailForMandrill
 			List<EmailSuccess> successes = new List<EmailSuccess>();
 
 			bool hasFailure = false;
-			// The CC and BCC addresses get one copy in all, on the first mail that is sent, not one per To address.
-			bool copiesSent = false;
 
 			if (string.IsNullOrEmpty(From))
 			{
@@ -363,7 +361,8 @@ namespace EasyEmailForMandrill
 							}
 						}
 
-						if (CC != null && !copiesSent)
+						// The CC and BCC addresses get one copy in all, on the first mail that is sent, not one per To address.
+						if (CC != null && sentQty == 0)
 						{
 							foreach (string carbonCopy in CC)
 							{
@@ -371,7 +370,7 @@ namespace EasyEmailForMandrill
 							}
 						}
 
-						if (BCC != null && !copiesSent)
+						if (BCC != null && sentQty == 0)
 						{
 							foreach (string blindCarbonCopy in BCC)
 							{
@@ -400,7 +399,6 @@ namespace EasyEmailForMandrill
 						{
 							smtp.Send(mail);
 						}
-						copiesSent = true;
 
 						sentQty++;
 						successes.Add(new EmailSuccess(new Recipient(to), null, "sent", null));
