@@ -16,11 +16,11 @@ namespace EasyEmailForMandrill
     {
 
         /// <summary>
-        /// Posts the xml to Mandrill via a HttpWebRequest object
+        /// Posts the JSON to Mandrill via a HttpWebRequest object
         /// </summary>
-        /// <param name="xml">Xml containing the information for Mandrill to deal with</param>
+        /// <param name="json">JSON containing the information for Mandrill to deal with</param>
         /// <returns>A response from Mandrill</returns>
-        public XmlDocument HTTPPost(string destination, string xml)
+        public XmlDocument HTTPPost(string destination, string json)
         {
             //Tidy up the JSON without affecting the field contents itself
             List<string> whiteSpace = new List<string>()
@@ -38,7 +38,7 @@ namespace EasyEmailForMandrill
             }
 
             //Clean the JSON, mainly for debug output, but better practice.
-            string jsonContent = xml;
+            string jsonContent = json;
             // Every CR, LF and tab is removed, including those inside field values, so multi-line
             // text in the body is joined onto one line.
             foreach (string white in whiteSpace)
@@ -61,11 +61,8 @@ namespace EasyEmailForMandrill
             //Set the length of the byte array.
             myRequest.ContentLength = byteForm.Length;
 
-            //Declare a stream
-            Stream stream = null;
-
             //Set the stream based on the request object (i.e. this is how we are communicating)
-            stream = myRequest.GetRequestStream();
+            Stream stream = myRequest.GetRequestStream();
 
             //Write the JSON to the request stream.
             stream.Write(byteForm, 0, byteForm.Length);
@@ -74,7 +71,7 @@ namespace EasyEmailForMandrill
             //Set up a place to store the result
             string response = "";
 
-            //Capture any errors that autoRetry cannot (a 400 is a Mandrill validation error).
+            //Capture any errors (a 400 is a Mandrill validation error).
             HttpWebResponse myResponse;
             // A WebException also carries the error response body, so both paths end in the same
             // parse of the reply text.
