@@ -771,173 +771,170 @@ namespace EasyEmailForMandrill
 
         /// <summary>
         /// This builds the JSON body for the messages endpoints by hand. Every string value goes
-        /// through JsonEscape, and boolean values are written unquoted through boolPair. The key is
-        /// read again here, so it must still be configured when Send calls this method.
+        /// through JsonEscape, and boolean values are written unquoted through
+        /// Constants.fieldFormatBoolean. The key is read again here, so it must still be configured
+        /// when Send calls this method.
         /// </summary>
         private String ToRequest()
         {
-            StringBuilder xmlRequest = new StringBuilder();
+            StringBuilder jsonRequest = new StringBuilder();
 
-            // Every entry is written with a trailing comma and space; firstPair and boolPairFinal
-            // omit the comma for the last entry of an object, and the later Remove calls trim the
-            // comma left after the last item of each list.
-            string pair = "\"{0}\": \"{1}\", ";
-            string firstPair = "\"{0}\": \"{1}\" ";
-            string boolPair = "\"{0}\": {1}, ";
-            string boolPairFinal = "\"{0}\": {1} ";
+            // Every entry is written with a trailing comma and space; fieldFormatEnd and
+            // fieldFormatBooleanEnd omit the comma for the last entry of an object, and the later
+            // Remove calls trim the comma left after the last item of each list.
 
             string key = ConfigurationManager.AppSettings["EE.MandrillKey"].ToString();
 
-            xmlRequest.Append("{ ");
+            jsonRequest.Append("{ ");
             // A null value passed to AppendFormat is formatted as an empty string. So a null body,
             // subject or name is sent as "".
-            xmlRequest.AppendFormat(pair, "key", JsonEscape(key));
+            jsonRequest.AppendFormat(Constants.fieldFormat, "key", JsonEscape(key));
 
             if (MandrillEmailType == Constants.MandrillEmailType.Template)
             {
-                xmlRequest.AppendFormat(pair, "template_name", JsonEscape(MandrillTemplate.Name));
+                jsonRequest.AppendFormat(Constants.fieldFormat, "template_name", JsonEscape(MandrillTemplate.Name));
                 
-                xmlRequest.Append("    \"template_content\": [ ");
+                jsonRequest.Append("    \"template_content\": [ ");
                 if (MandrillTemplate.TemplateContents.Count > 0)
                 {
                     foreach (TemplateContent content in MandrillTemplate.TemplateContents)
                     {
-                        xmlRequest.Append("{");
-                        xmlRequest.AppendFormat(pair, "name", JsonEscape(content.Name));
-                        xmlRequest.AppendFormat(firstPair, "content", JsonEscape(content.Content));
-                        xmlRequest.Append("},");
+                        jsonRequest.Append("{");
+                        jsonRequest.AppendFormat(Constants.fieldFormat, "name", JsonEscape(content.Name));
+                        jsonRequest.AppendFormat(Constants.fieldFormatEnd, "content", JsonEscape(content.Content));
+                        jsonRequest.Append("},");
                     }
                     // This only runs when at least one content object was written. Otherwise the
                     // character removed would be the space after "[" rather than a comma.
-                    xmlRequest.Remove(xmlRequest.Length - 1, 1);
+                    jsonRequest.Remove(jsonRequest.Length - 1, 1);
                 }
-                xmlRequest.Append("  ],");
+                jsonRequest.Append("  ],");
             }
 
-            xmlRequest.Append("\"message\": { ");
+            jsonRequest.Append("\"message\": { ");
 
-            xmlRequest.AppendFormat(pair, "html", JsonEscape(HTMLBodyText));
-            xmlRequest.AppendFormat(pair, "text", JsonEscape(PlainTextBodyText));
-            xmlRequest.AppendFormat(pair, "subject", JsonEscape(Subject));
-            xmlRequest.AppendFormat(pair, "from_email", JsonEscape(From));
-            xmlRequest.AppendFormat(pair, "from_name", JsonEscape(FromName));
+            jsonRequest.AppendFormat(Constants.fieldFormat, "html", JsonEscape(HTMLBodyText));
+            jsonRequest.AppendFormat(Constants.fieldFormat, "text", JsonEscape(PlainTextBodyText));
+            jsonRequest.AppendFormat(Constants.fieldFormat, "subject", JsonEscape(Subject));
+            jsonRequest.AppendFormat(Constants.fieldFormat, "from_email", JsonEscape(From));
+            jsonRequest.AppendFormat(Constants.fieldFormat, "from_name", JsonEscape(FromName));
 
-            xmlRequest.Append(" \"to\": [  ");
+            jsonRequest.Append(" \"to\": [  ");
 
             foreach (Recipient recipient in Recipients)
             {
-                xmlRequest.Append("{");
+                jsonRequest.Append("{");
 
-                xmlRequest.AppendFormat(pair, "email", JsonEscape(recipient.EmailAddress));
+                jsonRequest.AppendFormat(Constants.fieldFormat, "email", JsonEscape(recipient.EmailAddress));
 
                 if (!string.IsNullOrEmpty(recipient.DisplayName))
                 {
-                    xmlRequest.AppendFormat(pair, "name", JsonEscape(recipient.DisplayName));
+                    jsonRequest.AppendFormat(Constants.fieldFormat, "name", JsonEscape(recipient.DisplayName));
                 }
 
-                xmlRequest.AppendFormat(firstPair, "type", "to");
+                jsonRequest.AppendFormat(Constants.fieldFormatEnd, "type", "to");
 
-                xmlRequest.Append("},");
+                jsonRequest.Append("},");
             }
 
             // This removes the comma after the last recipient object. With no recipients the last
             // character is one of the two spaces after "[", so the array stays empty and still
             // well formed.
-            xmlRequest.Remove(xmlRequest.Length - 1, 1);
+            jsonRequest.Remove(jsonRequest.Length - 1, 1);
 
-            xmlRequest.Append("  ], ");
+            jsonRequest.Append("  ], ");
 
             if (Headers.Count > 0)
             {
-                xmlRequest.Append("\"headers\": { ");
+                jsonRequest.Append("\"headers\": { ");
 
                 foreach (EmailHeader emailHeader in Headers)
                 {
-                    xmlRequest.AppendFormat(pair, JsonEscape(emailHeader.Name), JsonEscape(emailHeader.Content));
+                    jsonRequest.AppendFormat(Constants.fieldFormat, JsonEscape(emailHeader.Name), JsonEscape(emailHeader.Content));
                 }
 
                 // Each header pair ends in ", ", which is two characters, so both are cut before
                 // the closing brace.
-                xmlRequest.Remove(xmlRequest.Length - 2, 2);
-                xmlRequest.Append(" }, ");
+                jsonRequest.Remove(jsonRequest.Length - 2, 2);
+                jsonRequest.Append(" }, ");
 
             }
 
             // bool.ToString() gives "True" or "False", and JSON literals must be lower case.
-            xmlRequest.AppendFormat(boolPair, "track_opens", TrackOpens.ToString().ToLower());
-            xmlRequest.AppendFormat(boolPair, "track_clicks", TrackClicks.ToString().ToLower());
-            xmlRequest.AppendFormat(boolPair, "auto_text", "true");
-            xmlRequest.AppendFormat(boolPair, "url_strip_qs", "true");
+            jsonRequest.AppendFormat(Constants.fieldFormatBoolean, "track_opens", TrackOpens.ToString().ToLower());
+            jsonRequest.AppendFormat(Constants.fieldFormatBoolean, "track_clicks", TrackClicks.ToString().ToLower());
+            jsonRequest.AppendFormat(Constants.fieldFormatBoolean, "auto_text", "true");
+            jsonRequest.AppendFormat(Constants.fieldFormatBoolean, "url_strip_qs", "true");
 
             // When BulkSending is set, preserve_recipients is false, so each recipient gets a
             // message that does not list the other recipients. SetDefaultValues always sets
             // BulkSending to true.
             if (BulkSending)
             {
-                xmlRequest.AppendFormat(boolPair, "preserve_recipients", "false");
+                jsonRequest.AppendFormat(Constants.fieldFormatBoolean, "preserve_recipients", "false");
             }
             else
             {
-                xmlRequest.AppendFormat(boolPair, "preserve_recipients", "true");
+                jsonRequest.AppendFormat(Constants.fieldFormatBoolean, "preserve_recipients", "true");
             }
 
             //Handle merge vars
             if (GlobalMergeVars.Count == 0 && MergeVars.Count == 0)
             {
-                xmlRequest.AppendFormat(boolPair, "merge", "false");
+                jsonRequest.AppendFormat(Constants.fieldFormatBoolean, "merge", "false");
             }
             else
             {
-                xmlRequest.AppendFormat(boolPair, "merge", "true");
+                jsonRequest.AppendFormat(Constants.fieldFormatBoolean, "merge", "true");
 
                 if (GlobalMergeVars.Count > 0)
                 {
-                    xmlRequest.Append("    \"global_merge_vars\": [ ");
+                    jsonRequest.Append("    \"global_merge_vars\": [ ");
                     foreach (GlobalMergeVar globalMergeVar in GlobalMergeVars)
                     {
-                        xmlRequest.Append("{");
-                        xmlRequest.AppendFormat(pair, "name", JsonEscape(globalMergeVar.Name));
-                        xmlRequest.AppendFormat(firstPair, "content", JsonEscape(globalMergeVar.Content));
-                        xmlRequest.Append("},");
+                        jsonRequest.Append("{");
+                        jsonRequest.AppendFormat(Constants.fieldFormat, "name", JsonEscape(globalMergeVar.Name));
+                        jsonRequest.AppendFormat(Constants.fieldFormatEnd, "content", JsonEscape(globalMergeVar.Content));
+                        jsonRequest.Append("},");
                     }
                     // This removes the comma after the last global merge var object. The block is
                     // entered only when the list is non-empty, so a comma is always there to
                     // remove.
-                    xmlRequest.Remove(xmlRequest.Length - 1, 1);
-                    xmlRequest.Append("  ],");
+                    jsonRequest.Remove(jsonRequest.Length - 1, 1);
+                    jsonRequest.Append("  ],");
                 }
 
                 if (MergeVars.Count > 0)
                 {
-                    xmlRequest.Append("    \"merge_vars\": [ ");
+                    jsonRequest.Append("    \"merge_vars\": [ ");
                     foreach (MergeVar mergeVar in MergeVars)
                     {
-                        xmlRequest.Append("{");
+                        jsonRequest.Append("{");
 
-                        xmlRequest.AppendFormat(pair, "rcpt", JsonEscape(mergeVar.Recipient));
-                        xmlRequest.Append("\"vars\": [");
+                        jsonRequest.AppendFormat(Constants.fieldFormat, "rcpt", JsonEscape(mergeVar.Recipient));
+                        jsonRequest.Append("\"vars\": [");
                         foreach (Var var in mergeVar.Vars)
                         {
-                            xmlRequest.Append("{");
-                            xmlRequest.AppendFormat(pair, "name", JsonEscape(var.Name));
-                            xmlRequest.AppendFormat(firstPair, "content", JsonEscape(var.Content));
-                            xmlRequest.Append("},");
+                            jsonRequest.Append("{");
+                            jsonRequest.AppendFormat(Constants.fieldFormat, "name", JsonEscape(var.Name));
+                            jsonRequest.AppendFormat(Constants.fieldFormatEnd, "content", JsonEscape(var.Content));
+                            jsonRequest.Append("},");
                         }
 
                         // A recipient whose Vars list is empty writes "vars": [] with nothing to
                         // trim. Trimming anyway would eat the "[".
                         if (mergeVar.Vars.Count > 0)
                         {
-                            xmlRequest.Remove(xmlRequest.Length - 1, 1);
+                            jsonRequest.Remove(jsonRequest.Length - 1, 1);
                         }
-                        xmlRequest.Append("]},");
+                        jsonRequest.Append("]},");
                     }
 
                     if(MergeVars.Count > 0)
                     {
-                        xmlRequest.Remove(xmlRequest.Length-1, 1);
+                        jsonRequest.Remove(jsonRequest.Length-1, 1);
                     }
-                    xmlRequest.Append("  ],");
+                    jsonRequest.Append("  ],");
                 }
                 
             }
@@ -945,42 +942,42 @@ namespace EasyEmailForMandrill
 
             if (GoogleAnalyticsDomains.Count > 0)
             {
-                xmlRequest.Append("\"google_analytics_domains\": [ ");
+                jsonRequest.Append("\"google_analytics_domains\": [ ");
                 foreach (string domain in GoogleAnalyticsDomains)
                 {
-                    xmlRequest.Append("\"");
-                    xmlRequest.Append(JsonEscape(domain));
-                    xmlRequest.Append("\",");
+                    jsonRequest.Append("\"");
+                    jsonRequest.Append(JsonEscape(domain));
+                    jsonRequest.Append("\",");
                 }
                 // This removes the comma after the last quoted domain. The domains are written as
                 // a bare JSON string array, not as name/value pairs.
-                xmlRequest.Remove(xmlRequest.Length - 1, 1);
-                xmlRequest.Append(" ], ");
+                jsonRequest.Remove(jsonRequest.Length - 1, 1);
+                jsonRequest.Append(" ], ");
             }
 
             if (!string.IsNullOrEmpty(GoogleAnalyticsCampaign))
             {
-                xmlRequest.AppendFormat(pair, "google_analytics_campaign", JsonEscape(GoogleAnalyticsCampaign));
+                jsonRequest.AppendFormat(Constants.fieldFormat, "google_analytics_campaign", JsonEscape(GoogleAnalyticsCampaign));
             }
 
             if (Attachments.Count > 0)
             {
-                xmlRequest.Append("\"attachments\": [");
+                jsonRequest.Append("\"attachments\": [");
 
                 foreach (Attachment attachment in Attachments)
                 {
-                    xmlRequest.Append("{");
+                    jsonRequest.Append("{");
 
-                    xmlRequest.AppendFormat(pair, "type", JsonEscape(attachment.MimeType));
-                    xmlRequest.AppendFormat(pair, "name", JsonEscape(attachment.FileName));
-                    xmlRequest.AppendFormat(firstPair, "content", JsonEscape(attachment.Base64Encoded));
+                    jsonRequest.AppendFormat(Constants.fieldFormat, "type", JsonEscape(attachment.MimeType));
+                    jsonRequest.AppendFormat(Constants.fieldFormat, "name", JsonEscape(attachment.FileName));
+                    jsonRequest.AppendFormat(Constants.fieldFormatEnd, "content", JsonEscape(attachment.Base64Encoded));
 
-                    xmlRequest.Append("},");
+                    jsonRequest.Append("},");
                 }
 
-                xmlRequest.Remove(xmlRequest.Length - 1, 1);
+                jsonRequest.Remove(jsonRequest.Length - 1, 1);
 
-                xmlRequest.Append("]");
+                jsonRequest.Append("]");
             }
             else
             {
@@ -988,26 +985,26 @@ namespace EasyEmailForMandrill
                 // last, such as "false, " or "  ],". This Remove drops only the last character, so
                 // "false, " becomes "false," and the check below removes the comma, while "  ],"
                 // becomes "  ]" and the check below does nothing.
-                xmlRequest.Remove(xmlRequest.Length - 1, 1);
+                jsonRequest.Remove(jsonRequest.Length - 1, 1);
             }
 
             // This is the second half of the trim above. It guarantees the "message" object never
             // ends with a comma before its closing brace.
-            if (xmlRequest[xmlRequest.Length - 1].ToString().Equals(",", StringComparison.InvariantCultureIgnoreCase))
+            if (jsonRequest[jsonRequest.Length - 1] == ',')
             {
-                xmlRequest.Remove(xmlRequest.Length - 1, 1);
+                jsonRequest.Remove(jsonRequest.Length - 1, 1);
             }
 
-            xmlRequest.Append("}, ");
+            jsonRequest.Append("}, ");
 
             // The message is queued asynchronously. The per-recipient statuses in the response can
             // therefore be "queued" rather than "sent", which is why both statuses count as
             // success.
-            xmlRequest.AppendFormat(boolPairFinal, "async", "true");
+            jsonRequest.AppendFormat(Constants.fieldFormatBooleanEnd, "async", "true");
 
-            xmlRequest.Append(" }");
+            jsonRequest.Append(" }");
 
-            return xmlRequest.ToString();
+            return jsonRequest.ToString();
         }
 
         /// <summary>
