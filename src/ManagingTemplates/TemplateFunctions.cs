@@ -28,16 +28,16 @@ namespace EasyEmailForMandrill.ManagingTemplates
             // The AppSettings indexer returns null for a missing key, so calling ToString here
             // throws NullReferenceException when "EE.MandrillKey" is not configured. The same
             // applies in every public method.
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "key", JsonEscape(ConfigurationManager.AppSettings["EE.MandrillKey"].ToString()));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "name", JsonEscape(templateName));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "from_email", JsonEscape(fromEmail));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "from_name", JsonEscape(fromName));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "subject", JsonEscape(subject));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "code", JsonEscape(HTMLContent));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "text", JsonEscape(textContent));
+            bodyContent.AppendFormat(Constants.fieldFormat, "key", JsonEscape(ConfigurationManager.AppSettings["EE.MandrillKey"].ToString()));
+            bodyContent.AppendFormat(Constants.fieldFormat, "name", JsonEscape(templateName));
+            bodyContent.AppendFormat(Constants.fieldFormat, "from_email", JsonEscape(fromEmail));
+            bodyContent.AppendFormat(Constants.fieldFormat, "from_name", JsonEscape(fromName));
+            bodyContent.AppendFormat(Constants.fieldFormat, "subject", JsonEscape(subject));
+            bodyContent.AppendFormat(Constants.fieldFormat, "code", JsonEscape(HTMLContent));
+            bodyContent.AppendFormat(Constants.fieldFormat, "text", JsonEscape(textContent));
             // bool.ToString() gives "True" or "False", but JSON literals must be lowercase, so
             // this is lowered and written without quotes.
-            bodyContent.AppendFormat("\"{0}\": {1}, ", "publish", publish.ToString().ToLower());
+            bodyContent.AppendFormat(Constants.fieldFormatBoolean, "publish", publish.ToString().ToLower());
 
             string labelStr = "";
             if (labels != null)
@@ -84,14 +84,14 @@ namespace EasyEmailForMandrill.ManagingTemplates
 
             StringBuilder bodyContent = new StringBuilder();
             bodyContent.Append("{ ");
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "key", JsonEscape(ConfigurationManager.AppSettings["EE.MandrillKey"].ToString()));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "name", JsonEscape(templateName));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "from_email", JsonEscape(fromEmail));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "from_name", JsonEscape(fromName));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "subject", JsonEscape(subject));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "code", JsonEscape(HTMLContent));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "text", JsonEscape(textContent));
-            bodyContent.AppendFormat("\"{0}\": {1}, ", "publish", publish.ToString().ToLower());
+            bodyContent.AppendFormat(Constants.fieldFormat, "key", JsonEscape(ConfigurationManager.AppSettings["EE.MandrillKey"].ToString()));
+            bodyContent.AppendFormat(Constants.fieldFormat, "name", JsonEscape(templateName));
+            bodyContent.AppendFormat(Constants.fieldFormat, "from_email", JsonEscape(fromEmail));
+            bodyContent.AppendFormat(Constants.fieldFormat, "from_name", JsonEscape(fromName));
+            bodyContent.AppendFormat(Constants.fieldFormat, "subject", JsonEscape(subject));
+            bodyContent.AppendFormat(Constants.fieldFormat, "code", JsonEscape(HTMLContent));
+            bodyContent.AppendFormat(Constants.fieldFormat, "text", JsonEscape(textContent));
+            bodyContent.AppendFormat(Constants.fieldFormatBoolean, "publish", publish.ToString().ToLower());
 
             string labelStr = "";
             if (labels != null)
@@ -129,9 +129,9 @@ namespace EasyEmailForMandrill.ManagingTemplates
         {
             StringBuilder bodyContent = new StringBuilder();
             bodyContent.Append("{ ");
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "key", JsonEscape(ConfigurationManager.AppSettings["EE.MandrillKey"].ToString()));
+            bodyContent.AppendFormat(Constants.fieldFormat, "key", JsonEscape(ConfigurationManager.AppSettings["EE.MandrillKey"].ToString()));
             // The name is the last field, so it has no trailing comma before the closing brace.
-            bodyContent.AppendFormat("\"{0}\": \"{1}\" ", "name", JsonEscape(templateName));
+            bodyContent.AppendFormat(Constants.fieldFormatEnd, "name", JsonEscape(templateName));
             bodyContent.Append("} ");
 
             string sendPath = "https://mandrillapp.com/api/1.0/templates/delete.xml";
@@ -149,8 +149,8 @@ namespace EasyEmailForMandrill.ManagingTemplates
         {
             StringBuilder bodyContent = new StringBuilder();
             bodyContent.Append("{ ");
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "key", JsonEscape(ConfigurationManager.AppSettings["EE.MandrillKey"].ToString()));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\" ", "name", JsonEscape(templateName));
+            bodyContent.AppendFormat(Constants.fieldFormat, "key", JsonEscape(ConfigurationManager.AppSettings["EE.MandrillKey"].ToString()));
+            bodyContent.AppendFormat(Constants.fieldFormatEnd, "name", JsonEscape(templateName));
             bodyContent.Append("} ");
 
             string sendPath = "https://mandrillapp.com/api/1.0/templates/info.xml";
@@ -168,8 +168,8 @@ namespace EasyEmailForMandrill.ManagingTemplates
         {
             StringBuilder bodyContent = new StringBuilder();
             bodyContent.Append("{ ");
-            bodyContent.AppendFormat("\"{0}\": \"{1}\", ", "key", JsonEscape(ConfigurationManager.AppSettings["EE.MandrillKey"].ToString()));
-            bodyContent.AppendFormat("\"{0}\": \"{1}\" ", "name", JsonEscape(templateName));
+            bodyContent.AppendFormat(Constants.fieldFormat, "key", JsonEscape(ConfigurationManager.AppSettings["EE.MandrillKey"].ToString()));
+            bodyContent.AppendFormat(Constants.fieldFormatEnd, "name", JsonEscape(templateName));
             bodyContent.Append("} ");
 
             string sendPath = "https://mandrillapp.com/api/1.0/templates/publish.xml";

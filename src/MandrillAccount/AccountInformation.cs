@@ -114,10 +114,9 @@ namespace EasyEmailForMandrill.MandrillAccount
         private string ToRequest()
         {
             StringBuilder sb = new StringBuilder();
-            string NoComma = @"""{0}"": ""{1}"" ";
 
             sb.Append(@"{ ");
-            sb.AppendFormat(NoComma, "key", this.MandrillKey);
+            sb.AppendFormat(Constants.fieldFormatEnd, "key", this.MandrillKey);
             sb.Append("} ");
             
             return sb.ToString();

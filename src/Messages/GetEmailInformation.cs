@@ -153,12 +153,9 @@ namespace EasyEmailForMandrill.Messages
 		string ToRequest()
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			string argFormat = "\"{0}\": \"{1}\", ";
-			string lastArgFormat = "\"{0}\": \"{1}\" ";
-
 			stringBuilder.Append("{ ");
-			stringBuilder.AppendFormat(argFormat, "key", MandrillKey);
-			stringBuilder.AppendFormat(lastArgFormat, "id", ID);
+			stringBuilder.AppendFormat(Constants.fieldFormat, "key", MandrillKey);
+			stringBuilder.AppendFormat(Constants.fieldFormatEnd, "id", ID);
 			stringBuilder.Append("} ");
 
 			return stringBuilder.ToString();
