@@ -68,36 +68,35 @@ namespace EasyEmailForMandrill.MandrillAccount
 
         private void Process()
         {
-            string RequestXML = ToRequest();
+            string request = ToRequest();
             string url = "https://mandrillapp.com/api/1.0/users/info.xml";
 
             var http = new HTTPPostHelper();
-            var result = http.HTTPPost(url, RequestXML);
             // Set before parsing, which reads the reply from here.
-            RawXMLAccountInformation = result;
+            RawXMLAccountInformation = http.HTTPPost(url, request);
 
             // A missing element or unparsable number, as in an error reply, throws to the caller.
             try
             {
                 // - Populate properties.
-                XmlElement RESULT = RawXMLAccountInformation["result"];
+                XmlElement result = RawXMLAccountInformation["result"];
 
-                this.UserName = RESULT["username"].InnerText;
-                this.CreatedAt = RESULT["created_at"].InnerText;
-                this.PublicID = RESULT["public_id"].InnerText;
-                this.Reputation = Convert.ToInt64(RESULT["reputation"].InnerText);
-                this.HourlyQuota = Convert.ToInt64(RESULT["hourly_quota"].InnerText);
+                this.UserName = result["username"].InnerText;
+                this.CreatedAt = result["created_at"].InnerText;
+                this.PublicID = result["public_id"].InnerText;
+                this.Reputation = Convert.ToInt64(result["reputation"].InnerText);
+                this.HourlyQuota = Convert.ToInt64(result["hourly_quota"].InnerText);
                 // Backlog is parsed as Int32, so a value beyond int range throws.
-                this.Backlog = Convert.ToInt32(RESULT["backlog"].InnerText);
+                this.Backlog = Convert.ToInt32(result["backlog"].InnerText);
 
-                XmlElement STATS = RESULT["stats"];
+                XmlElement stats = result["stats"];
                 
-                this.TodaySendSummary = XMLToSendSummary(STATS["today"]);
-                this.Last7DaysSendSummary = XMLToSendSummary(STATS["last_7_days"]);
-                this.Last30DaysSummary = XMLToSendSummary(STATS["last_30_days"]);
-                this.Last60DaysSendSummary = XMLToSendSummary(STATS["last_60_days"]);
-                this.Last90SendSummary = XMLToSendSummary(STATS["last_90_days"]);
-                this.AllTimeSendSummary = XMLToSendSummary(STATS["all_time"]);
+                this.TodaySendSummary = XMLToSendSummary(stats["today"]);
+                this.Last7DaysSendSummary = XMLToSendSummary(stats["last_7_days"]);
+                this.Last30DaysSummary = XMLToSendSummary(stats["last_30_days"]);
+                this.Last60DaysSendSummary = XMLToSendSummary(stats["last_60_days"]);
+                this.Last90SendSummary = XMLToSendSummary(stats["last_90_days"]);
+                this.AllTimeSendSummary = XMLToSendSummary(stats["all_time"]);
             }
             catch (Exception exception)
             {
@@ -126,22 +125,22 @@ namespace EasyEmailForMandrill.MandrillAccount
         /// Throws on a null element or a missing child, which the caller's catch reports; each
         /// count must fit in an int.
         /// </summary>
-        private SendSummary XMLToSendSummary(XmlElement XML)
+        private SendSummary XMLToSendSummary(XmlElement summaryElement)
         {
-            SendSummary SD = new SendSummary();
+            SendSummary sendSummary = new SendSummary();
 
-            SD.Sent = Convert.ToInt32(XML["sent"].InnerText);
-            SD.HardBounces = Convert.ToInt32(XML["hard_bounces"].InnerText);
-            SD.SoftBounces = Convert.ToInt32(XML["soft_bounces"].InnerText);
-            SD.Rejects = Convert.ToInt32(XML["rejects"].InnerText);
-            SD.Complaints = Convert.ToInt32(XML["complaints"].InnerText);
-            SD.Unsubs = Convert.ToInt32(XML["unsubs"].InnerText);
-            SD.Opens = Convert.ToInt32(XML["opens"].InnerText);
-            SD.UniqueOpens = Convert.ToInt32(XML["unique_opens"].InnerText);
-            SD.Clicks = Convert.ToInt32(XML["clicks"].InnerText);
-            SD.UniqueClicks = Convert.ToInt32(XML["unique_clicks"].InnerText);
+            sendSummary.Sent = Convert.ToInt32(summaryElement["sent"].InnerText);
+            sendSummary.HardBounces = Convert.ToInt32(summaryElement["hard_bounces"].InnerText);
+            sendSummary.SoftBounces = Convert.ToInt32(summaryElement["soft_bounces"].InnerText);
+            sendSummary.Rejects = Convert.ToInt32(summaryElement["rejects"].InnerText);
+            sendSummary.Complaints = Convert.ToInt32(summaryElement["complaints"].InnerText);
+            sendSummary.Unsubs = Convert.ToInt32(summaryElement["unsubs"].InnerText);
+            sendSummary.Opens = Convert.ToInt32(summaryElement["opens"].InnerText);
+            sendSummary.UniqueOpens = Convert.ToInt32(summaryElement["unique_opens"].InnerText);
+            sendSummary.Clicks = Convert.ToInt32(summaryElement["clicks"].InnerText);
+            sendSummary.UniqueClicks = Convert.ToInt32(summaryElement["unique_clicks"].InnerText);
             
-            return SD;
+            return sendSummary;
         }
 
         #endregion
