@@ -44,7 +44,7 @@ namespace EasyEmailForMandrill.Messages
 
 			try
 			{
-				XmlElement xmlResult = (XmlElement)RawXMLAccountInformation["result"];
+				XmlElement xmlResult = RawXMLAccountInformation["result"];
 				SentEmailInformation.TimeStamp = xmlResult["ts"].InnerText;
 				SentEmailInformation.ID = xmlResult["_id"].InnerText;
 				SentEmailInformation.Sender = xmlResult["sender"].InnerText;
@@ -58,20 +58,18 @@ namespace EasyEmailForMandrill.Messages
 				SentEmailInformation.Tags = new List<string>();
 				if (xmlResult["tags"] != null)
 				{
-					foreach (var tag in xmlResult["tags"].GetElementsByTagName("value"))
+					foreach (XmlElement x in xmlResult["tags"].GetElementsByTagName("value"))
 					{
-						XmlElement x = (XmlElement)tag;
 						SentEmailInformation.Tags.Add(x.InnerText);
 					}
 				}
 
-				SentEmailInformation.MetaData = new List<EasyEmailForMandrill.Messages.EmailInformation.MetaData>();
+				SentEmailInformation.MetaData = new List<MetaData>();
 				if (xmlResult["metadata"] != null)
 				{
-					foreach (var tag in xmlResult["metadata"].GetElementsByTagName("value"))
+					foreach (XmlElement x in xmlResult["metadata"].GetElementsByTagName("value"))
 					{
-						XmlElement x = (XmlElement)tag;
-						SentEmailInformation.MetaData.Add(new EasyEmailForMandrill.Messages.EmailInformation.MetaData()
+						SentEmailInformation.MetaData.Add(new MetaData()
 						{
 							UserID = x["user_id"].InnerText,
 							Website = x["website"].InnerText
@@ -82,9 +80,8 @@ namespace EasyEmailForMandrill.Messages
 				SentEmailInformation.SMTPEvents = new List<SMTPEvent>();
 				if (xmlResult["smtp_events"] != null)
 				{
-					foreach (var tag in xmlResult["smtp_events"].GetElementsByTagName("value"))
+					foreach (XmlElement x in xmlResult["smtp_events"].GetElementsByTagName("value"))
 					{
-						XmlElement x = (XmlElement)tag;
 						SentEmailInformation.SMTPEvents.Add(new SMTPEvent()
 						{
 							TimeStamp = x["ts"].InnerText,
@@ -97,9 +94,8 @@ namespace EasyEmailForMandrill.Messages
 				SentEmailInformation.Opens = new List<OpenInformation>();
 				if (xmlResult["opens_detail"] != null)
 				{
-					foreach (var tag in xmlResult["opens_detail"].GetElementsByTagName("value"))
+					foreach (XmlElement x in xmlResult["opens_detail"].GetElementsByTagName("value"))
 					{
-						XmlElement x = (XmlElement)tag;
 						SentEmailInformation.Opens.Add(new OpenInformation()
 						{
 							IPAddress = x["ip"].InnerText,
@@ -113,9 +109,8 @@ namespace EasyEmailForMandrill.Messages
 				SentEmailInformation.Clicks = new List<ClickInformation>();
 				if (xmlResult["clicks_detail"] != null)
 				{
-					foreach (var tag in xmlResult["clicks_detail"].GetElementsByTagName("value"))
+					foreach (XmlElement x in xmlResult["clicks_detail"].GetElementsByTagName("value"))
 					{
-						XmlElement x = (XmlElement)tag;
 						SentEmailInformation.Clicks.Add(new ClickInformation()
 						{
 							IPAddress = x["ip"].InnerText,
@@ -130,9 +125,8 @@ namespace EasyEmailForMandrill.Messages
 				SentEmailInformation.Resends = new List<Resend>();
 				if (xmlResult["resends"] != null)
 				{
-					foreach (var tag in xmlResult["resends"].GetElementsByTagName("value"))
+					foreach (XmlElement x in xmlResult["resends"].GetElementsByTagName("value"))
 					{
-						XmlElement x = (XmlElement)tag;
 						SentEmailInformation.Resends.Add(new Resend()
 						{
 							Email = x["email"].InnerText,
