@@ -118,11 +118,10 @@ namespace EasyEmailForMandrill
 				{
 					using (WebClient client = new WebClient())
 					{
-						byte[] ab;
-						ab = client.DownloadData(templatePath_HTML);
-						htmlText = Encoding.UTF8.GetString(ab);
-						ab = client.DownloadData(templatePath_PlainText);
-						plainTextText = Encoding.UTF8.GetString(ab);
+						byte[] data = client.DownloadData(templatePath_HTML);
+						htmlText = Encoding.UTF8.GetString(data);
+						data = client.DownloadData(templatePath_PlainText);
+						plainTextText = Encoding.UTF8.GetString(data);
 					}
 				}
 			}
@@ -204,11 +203,10 @@ namespace EasyEmailForMandrill
 				{
 					using (WebClient client = new WebClient())
 					{
-						byte[] ab;
-						ab = client.DownloadData(templatePath_HTML);
-						htmlText = Encoding.UTF8.GetString(ab);
-						ab = client.DownloadData(templatePath_PlainText);
-						plainTextText = Encoding.UTF8.GetString(ab);
+						byte[] data = client.DownloadData(templatePath_HTML);
+						htmlText = Encoding.UTF8.GetString(data);
+						data = client.DownloadData(templatePath_PlainText);
+						plainTextText = Encoding.UTF8.GetString(data);
 					}
 				}
 			}
@@ -346,8 +344,7 @@ namespace EasyEmailForMandrill
 			{
 				try
 				{
-					MailMessage mail = new MailMessage(From, to);
-					try
+					using (MailMessage mail = new MailMessage(From, to))
 					{
 						mail.Subject = Subject;
 						mail.AlternateViews.Add(PlainTextBody);
@@ -386,9 +383,7 @@ namespace EasyEmailForMandrill
 							}
 						}
 
-						MailPriority priority = default(MailPriority);
-						priority = Utilities.TranslatePriority(Priority);
-						mail.Priority = priority;
+						mail.Priority = Utilities.TranslatePriority(Priority);
 
 						if (Headers != null)
 						{
@@ -402,10 +397,6 @@ namespace EasyEmailForMandrill
 
 						sentQty++;
 						successes.Add(new EmailSuccess(new Recipient(to), null, "sent", null));
-					}
-					finally
-					{
-						if (mail != null) ((IDisposable)mail).Dispose();
 					}
 
 				}
