@@ -99,10 +99,9 @@ namespace EasyEmailForMandrill
 					conn = new SqlConnection(connStr);
 					conn.Open();
 
-					SqlDataReader reader = null;
 					SqlCommand selectcmd = new SqlCommand(string.Format(TemplateSQLQuery, TemplateTableName), conn);
-					selectcmd.Parameters.AddWithValue("@Label", (object)TemplateLabel ?? string.Empty);
-					reader = selectcmd.ExecuteReader();
+					selectcmd.Parameters.AddWithValue("@Label", TemplateLabel ?? string.Empty);
+					SqlDataReader reader = selectcmd.ExecuteReader();
 
 					while (reader.Read())
 					{
@@ -137,9 +136,8 @@ namespace EasyEmailForMandrill
 					conn = new SqlConnection(connStr);
 					conn.Open();
 
-					SqlDataReader reader = null;
 					SqlCommand selectcmd = new SqlCommand(string.Format(TemplateSQLQuery, TemplateTableName), conn);
-					reader = selectcmd.ExecuteReader();
+					SqlDataReader reader = selectcmd.ExecuteReader();
 
 					while (reader.Read())
 					{
