@@ -67,7 +67,7 @@ namespace EasyEmailForMandrill
         {
             // AllEmailsSent compares only toSend and sent, so failed plays no part; zero to send
             // and zero sent reports true.
-            EasyEmailResponse response = new EasyEmailResponse() { Errored = errored, EmailFailures = emailFailures, NumberOfEmailsAttempted = toSend, NumberOfEmailsFailed = failed, NumberOfEmailsSent = sent, AllEmailsSent = (toSend == sent ? true : false), Message = string.Format("Out of {0} emails to be sent {1} were sent and {2} failed.", toSend, sent, failed), RawResponse = rawResponse, EmailSent = emailSent };
+            EasyEmailResponse response = new EasyEmailResponse() { Errored = errored, EmailFailures = emailFailures, NumberOfEmailsAttempted = toSend, NumberOfEmailsFailed = failed, NumberOfEmailsSent = sent, AllEmailsSent = toSend == sent, Message = string.Format("Out of {0} emails to be sent {1} were sent and {2} failed.", toSend, sent, failed), RawResponse = rawResponse, EmailSent = emailSent };
             return response;
         }
 
@@ -121,7 +121,7 @@ namespace EasyEmailForMandrill
             //Wrap in try catch to catch any appConfig exceptions
             try
             {
-                //Check for key existence before key existence check before checking for value
+                //Check for key existence before checking for value
                 if (ConfigurationManager.AppSettings["EE.ValidateEmailAddresses"] != null)
                 {
                     // Convert.ToBoolean accepts only "True" or "False" in any case; any other
@@ -179,7 +179,7 @@ namespace EasyEmailForMandrill
             //Wrap in try catch to catch any appConfig exceptions
             try
             {
-                //Check for key existence before key existence check before checking for value
+                //Check for key existence before checking for value
                 if (ConfigurationManager.AppSettings["EE.ValidateEmailAddresses"] != null)
                 {
                     // Any value other than "true" or "false", ignoring case, throws
@@ -283,7 +283,7 @@ namespace EasyEmailForMandrill
             //Wrap in try catch to catch any appConfig exceptions
             try
             {
-                //Check for key existence before key existence check before checking for value
+                //Check for key existence before checking for value
                 if (ConfigurationManager.AppSettings["EE.ValidateEmailAddresses"] != null)
                 {
                     if (!Convert.ToBoolean(ConfigurationManager.AppSettings["EE.ValidateEmailAddresses"]))
@@ -358,7 +358,7 @@ namespace EasyEmailForMandrill
             //Wrap in try catch to catch any appConfig exceptions
             try
             {
-                //Check for key existence before key existence check before checking for value
+                //Check for key existence before checking for value
                 if (ConfigurationManager.AppSettings["EE.ValidateEmailAddresses"] != null)
                 {
                     if (!Convert.ToBoolean(ConfigurationManager.AppSettings["EE.ValidateEmailAddresses"]))
